@@ -27,6 +27,7 @@ namespace PracticeSandbox
         {
             Log = Logger;
             Log.LogInfo($"{ModName} {ModVersion} loaded (stable: persistent multi-Fox mold / BushWolf rescue recovery / terminal restore).");
+            Log.LogInfo("F6 = toggle practice instance. Host a game while it is on to start practice; type help in the ship terminal or the chat for commands.");
             // Attribute-declared patches go in first; the two manual patches below are applied
             // afterwards on the same Harmony instance.
             harmony.PatchAll();

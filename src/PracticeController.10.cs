@@ -53,11 +53,11 @@ internal static partial class PracticeController
 
         // The order is: restore health, drop the critical state and its flags, reset the HUD
         // visuals, then redraw the health bar at 100 without a damage animation.
-        FullHealPlayer(player, force: false);
+        FullHealPlayer(player, teleportToRespawn: false);
         ClearPlayerCriticalInjuryState(player, "manual critfix command");
-        ClearHealthyCriticalVisualFlags(player, "manual critfix command", force: true);
-        ResetHudCriticalInjuryVisualsExact("manual critfix command", force: true);
-        UpdateHealthUiSafely(100, playDamageAnimation: false);
+        ClearHealthyCriticalVisualFlags(player, "manual critfix command", forceLog: true);
+        ResetHudCriticalInjuryVisualsExact("manual critfix command", forceLog: true);
+        UpdateHealthUiSafely(100, hurtPlayer: false);
         // Any failure in the animator step is swallowed; the cleanup above has already run by
         // then.
         try

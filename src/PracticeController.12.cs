@@ -252,7 +252,7 @@ namespace PracticeSandbox
             foreach ((Vector3 pos, float rotY, bool wasAdult) in refreshed)
             {
                 // Adult-origin entries come back as adults.
-                SpawnEnemyInternal(maneater, pos, spawnInside: false, rotationYDegrees: rotY, context: "ManeaterHardRefresh " + context, forceManeaterAdult: wasAdult);
+                SpawnEnemyInternal(maneater, pos, moveToInitialRespawn: false, yRotation: rotY, context: "ManeaterHardRefresh " + context, forceManeaterAdultForThisSpawn: wasAdult);
                 count++;
             }
 

@@ -19,17 +19,13 @@ namespace PracticeSandbox
         /// readonly does not clear.
         /// </summary>
         internal static bool PracticeQueued = false;
-        internal static bool PracticeActive = false;
         internal static bool ManualEnemySpawnInProgress = false;
-        internal static bool ArenaCreated = false;
         /// <summary>
         /// readonly only fixes the list reference; callers can still add and remove entries. An
         /// enemy destroyed by Unity stays in the list until it is removed, and Unity's overloaded
         /// == makes that entry compare equal to null, so loops over this list need a null check.
         /// </summary>
         internal static readonly List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
-        private static readonly List<GameObject> ArenaObjects = new List<GameObject>();
-        private static readonly List<GameObject> PracticeSpawnedUtilityObjects = new List<GameObject>();
         private static readonly List<PracticeSpecialSpawnGroup> PracticeSpecialSpawnGroups = new List<PracticeSpecialSpawnGroup>();
         /// <summary>
         /// The key is an int instance ID, not the object itself. The record does not keep the
@@ -120,8 +116,6 @@ namespace PracticeSandbox
         private static readonly List<GameObject> PendingFoxGrassObjects = new List<GameObject>();
         private static Vector3 PendingFoxGrassCenter = Vector3.zero;
         private static bool ambientSourceInventoryLogged = false;
-        private static bool initialLooseItemCleanupDone = false;
-        private static float initialLooseItemCleanupAt = 0f;
         /// <summary>
         /// -1 matches no real frame number, so the first frame is never mistaken for one that has
         /// already been processed.
@@ -213,24 +207,9 @@ namespace PracticeSandbox
         private static readonly Dictionary<string, int> StoreItemOrderByNormalizedName = new Dictionary<string, int>();
         private static readonly HashSet<string> LevelSpawnableScrapNormalizedNames = new HashSet<string>();
         private static readonly List<PracticeItemDefinition> CachedPracticeItems = new List<PracticeItemDefinition>();
-        /// <summary>
-        /// This is a half-extent: 60 spans 120 units edge to edge around the centre. The enemy area
-        /// at 25 spans 50 units, so the enemy area fits well inside the practice area. Both fields
-        /// are internal and writable, so other code can change them at runtime.
-        /// </summary>
-        internal static float PracticeAreaHalfSize = 60f;
-        internal static float EnemyAreaHalfSize = 25f;
-        /// <summary>
-        /// These start as the world axes. Unless they are reassigned, the enemy area's front and
-        /// sides follow world Z and X.
-        /// </summary>
-        private static Vector3 EnemyAreaForward = Vector3.forward;
-        private static Vector3 EnemyAreaRight = Vector3.right;
-        private static bool UseInvertedShipRightAsFront = true;
         private static float nextRuntimeTickTime = 0f;
         private static float nextSlowTickTime = 0f;
         private static float nextEnemyRescanTime = 0f;
-        private static float nextArenaAttemptTime = 0f;
         private static float arenaCreationAllowedTime = 0f;
         private static float nextTerminalInteractionRepairTime = 0f;
         private static readonly HashSet<int> ShipTerminalProtectedObjectIds = new HashSet<int>();
@@ -289,7 +268,6 @@ namespace PracticeSandbox
         private static EnemyOnlyCageMode CurrentEnemyOnlyCageMode = EnemyOnlyCageMode.Off;
         private static readonly List<GameObject> EnemyOnlyCageObjects = new List<GameObject>();
         private static readonly List<Collider> EnemyOnlyCageColliders = new List<Collider>();
-        private static readonly List<Collider> EnemyBoundaryWallColliders = new List<Collider>();
         private static readonly Dictionary<int, float> CageDiagnosticNextLogTimes = new Dictionary<int, float>();
         private static readonly Dictionary<int, float> TulipBoundaryGuardNextTimes = new Dictionary<int, float>();
         private static bool roundManagerRefreshAttempted = false;

@@ -353,7 +353,7 @@ internal static partial class PracticeController
     /// Allows one Tulip guard action per enemy instance every 0.35 s. A true result also starts the
     /// next window, so the call is not read-only.
     /// </summary>
-    private static bool ShouldRunTulipBoundaryGuard(EnemyAI enemy)
+    internal static bool ShouldRunTulipBoundaryGuard(EnemyAI enemy)
     {
         if (enemy == null)
         {

@@ -11,6 +11,29 @@ using UnityEngine;
 
 namespace PracticeSandbox
 {
+    internal enum PracticeSpawnMode
+    {
+        Normal,
+        KidnapperFox,
+        CircuitBees,
+        GiantSapsucker
+    }
+
+    internal enum PracticeJesterSpawnMode
+    {
+        Default,
+        Immediate,
+        PreCrank,
+        Popped
+    }
+
+    internal enum EnemyOnlyCageMode
+    {
+        Off,
+        Floor,
+        Full
+    }
+
     internal sealed class EnemyDefinition
     {
         public string DisplayName { get; }

@@ -141,6 +141,30 @@ namespace PracticeSandbox
         }
     }
 
+    internal sealed class PracticeTulipBoundaryGuard : MonoBehaviour
+    {
+        private EnemyAI enemy;
+
+        internal void Initialize(EnemyAI target)
+        {
+            this.enemy = target;
+        }
+
+        private void LateUpdate()
+        {
+            if ((UnityEngine.Object)this.enemy == (UnityEngine.Object)null)
+            {
+                Destroy(this);
+                return;
+            }
+
+            if (PracticeController.ShouldRunTulipBoundaryGuard(this.enemy))
+            {
+                PracticeController.EnforceTulipBoundaryGuardFromComponent(this.enemy, "PracticeTulipBoundaryGuard");
+            }
+        }
+    }
+
     internal sealed class PracticeManeaterPostRescueProbe : MonoBehaviour
     {
         private static readonly float[] ProbeTimes = new[] { 0.15f, 0.75f, 1.50f, 3.00f, 6.00f };
@@ -541,6 +565,16 @@ namespace PracticeSandbox
                     Destroy(this);
                 }
             }
+        }
+    }
+
+    [HarmonyPatch(typeof(RoundManager), "GeneratedFloorPostProcessing")]
+    internal static class GeneratedFloorPostProcessingPatch
+    {
+        [HarmonyPostfix]
+        private static void Postfix()
+        {
+            PracticeController.DiagnosticOnGeneratedFloorPostProcessing();
         }
     }
 
