@@ -45,7 +45,12 @@ namespace UnityEngine
             obj.MarkDestroyed();
         }
         public static void DestroyImmediate(Object obj) => Destroy(obj);
-        public static void DontDestroyOnLoad(Object target) { }
+        /// <summary>Kept objects survive the host's scene unload (leaving a game).</summary>
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null) go.transform.root.gameObject.keptOnLoad = true;
+        }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent);
@@ -79,6 +84,13 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> All = new List<GameObject>();
         internal static bool MakingAssets;
+        /// <summary>Destroys every scene object that was not kept, as loading another scene does.</summary>
+        internal static void Unload()
+        {
+            foreach (GameObject go in All.ToArray())
+                if (!go.destroyed && !go.isAsset && go.transform.parent == null && !go.keptOnLoad) Object.Destroy(go);
+        }
+
         internal static IEnumerable<GameObject> Objects(bool includeInactive) =>
             All.ToArray().Where(go => !go.destroyed && !go.isAsset && (includeInactive || go.activeInHierarchy));
     }
@@ -87,6 +99,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         internal bool isAsset;
+        internal bool keptOnLoad;
         bool active = true;
 
         public GameObject() : this("New Game Object") { }

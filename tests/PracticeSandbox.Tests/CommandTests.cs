@@ -3,6 +3,7 @@ using Xunit;
 
 namespace PracticeSandbox.Tests
 {
+    [Collection("game")]
     public class CommandTests
     {
         [Fact]
