@@ -26,6 +26,7 @@ namespace PracticeSandbox
         void Awake()
         {
             Log = Logger;
+            PracticeDiagnosticFile.Initialize();
             Log.LogInfo($"{ModName} {ModVersion} loaded (stable: persistent multi-Fox mold / BushWolf rescue recovery / terminal restore).");
             Log.LogInfo("F6 = toggle practice instance. Host a game while it is on to start practice; type help in the ship terminal or the chat for commands.");
             // Attribute-declared patches go in first; the two manual patches below are applied

@@ -191,7 +191,7 @@ namespace PracticeSandbox
             }
 
             // Null means the text is not a practice command; the text is left untouched.
-            var handled = HandleCompactPracticeCommand(raw, true, false);
+            var handled = HandleCompactPracticeCommand(raw, true);
             if (handled == null)
             {
                 return false;

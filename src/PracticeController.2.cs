@@ -78,8 +78,8 @@ namespace PracticeSandbox
         {
             // Device-agnostic Practice command entry point.
             // Terminal uses this through Terminal.ParsePlayerSentence, while Chat uses this through
-            // Chat.SendChatMessage before RPC dispatch, so /... and terminal- can share command behavior.
-            // allowDataCommands=false for Terminal keeps help/data/dump* centralized in the Chat channel.
+            // the HUD chat submit before it is sent, so /... and terminal- can share command behavior.
+            // Both entries keep help/data/dump*; allowDataCommands=false leaves them to the caller.
             if (!PracticeActive)
             {
                 // Returning null instead of a message lets the caller treat the input as not

@@ -568,6 +568,52 @@ namespace PracticeSandbox
         }
     }
 
+    /// <summary>
+    /// The ship terminal's entry: a practice reply replaces the game's parse of the typed
+    /// sentence; null lets the game's own parser run.
+    /// </summary>
+    [HarmonyPatch(typeof(Terminal), "ParsePlayerSentence")]
+    internal static class TerminalParsePlayerSentencePatch
+    {
+        [HarmonyPrefix]
+        private static bool Prefix(Terminal __instance, ref TerminalNode __result)
+        {
+            string text = __instance.screenText != null ? __instance.screenText.text : "";
+            int typed = Mathf.Clamp(__instance.textAdded, 0, text.Length);
+            string reply = PracticeController.HandleShipTerminalPracticeCommand(text.Substring(text.Length - typed));
+            if (reply == null)
+            {
+                return true;
+            }
+
+            TerminalNode node = ScriptableObject.CreateInstance<TerminalNode>();
+            node.displayText = reply;
+            node.clearPreviousText = true;
+            __result = node;
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// The chat's entry: a handled command is not sent as chat, and its reply is shown as a tip
+    /// once the game's submit has finished.
+    /// </summary>
+    [HarmonyPatch(typeof(HUDManager), "SubmitChat")]
+    internal static class HudSubmitChatPatch
+    {
+        [HarmonyPrefix]
+        private static bool Prefix(HUDManager __instance)
+        {
+            return !PracticeController.TryHandleChatCommand(__instance);
+        }
+
+        [HarmonyPostfix]
+        private static void Postfix(HUDManager __instance)
+        {
+            PracticeController.CompleteHandledChatCommand(__instance);
+        }
+    }
+
     [HarmonyPatch(typeof(RoundManager), "GeneratedFloorPostProcessing")]
     internal static class GeneratedFloorPostProcessingPatch
     {

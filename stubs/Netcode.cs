@@ -23,6 +23,7 @@ namespace Unity.Netcode
             if (IsSpawned) return;
             IsSpawned = true;
             NetworkObjectId = ++nextId;
+            foreach (NetworkBehaviour behaviour in GetComponents<NetworkBehaviour>()) behaviour.OnNetworkSpawn();
         }
 
         public void Despawn(bool destroy = true)
@@ -38,5 +39,7 @@ namespace Unity.Netcode
         public bool IsHost => true;
         public bool IsOwner => true;
         public NetworkObject NetworkObject => GetComponent<NetworkObject>();
+        /// <summary>Called by NetworkObject.Spawn, before it returns.</summary>
+        public virtual void OnNetworkSpawn() { }
     }
 }

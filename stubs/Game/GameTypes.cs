@@ -11,6 +11,15 @@ public class EnemyType : ScriptableObject
 {
     public string enemyName;
     public GameObject enemyPrefab;
+    public bool requireNestObjectsToSpawn;
+    public GameObject nestSpawnPrefab;
+    public int nestsSpawned;
+}
+
+/// <summary>A nest placed in the level; an enemy that needs one takes it when it spawns.</summary>
+public class EnemyAINestSpawnObject : MonoBehaviour
+{
+    public EnemyType enemyType;
 }
 
 public class Item : ScriptableObject
@@ -42,24 +51,6 @@ public class SelectableLevel : ScriptableObject
     public List<SpawnableEnemyWithRarity> OutsideEnemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableEnemyWithRarity> DaytimeEnemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableItemWithRarity> spawnableScrap = new List<SpawnableItemWithRarity>();
-}
-
-public class EnemyAI : NetworkBehaviour
-{
-    public EnemyType enemyType;
-    public PlayerControllerB targetPlayer;
-    public int enemyHP = 3;
-    public int currentBehaviourStateIndex;
-    /// <summary>What the enemy last heard, and how many noises it has heard.</summary>
-    public Vector3 lastHeardNoisePosition;
-    public int noisesHeard;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesNoisePlayedInOneSpot = 0, int noiseID = 0)
-    {
-        lastHeardNoisePosition = noisePosition;
-        noisesHeard++;
-    }
 }
 
 public class GrabbableObject : NetworkBehaviour
@@ -100,15 +91,38 @@ public class StartOfRound : NetworkBehaviour
     public SelectableLevel[] levels = new SelectableLevel[0];
     public Transform elevatorTransform;
     void Awake() => Instance = this;
+
+    /// <summary>Every dead player comes back to life at full health.</summary>
+    public void ReviveDeadPlayers()
+    {
+        foreach (PlayerControllerB player in allPlayerScripts)
+        {
+            if (player == null || !player.isPlayerDead) continue;
+            player.isPlayerDead = false;
+            player.health = 100;
+        }
+    }
 }
 
 public class RoundManager : NetworkBehaviour
 {
     public static RoundManager Instance { get; internal set; }
     public SelectableLevel currentLevel;
+    public List<EnemyAINestSpawnObject> enemyNestSpawnObjects = new List<EnemyAINestSpawnObject>();
+    public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
+    public MoldSpreadManager moldManager;
     void Awake() => Instance = this;
 
-    public void SpawnEnemyOnServer(Vector3 spawnPosition, float yRot, int enemyNumber = -1) { }
+    /// <summary>Spawns the level's enemy number enemyNumber there, on the network, at once.</summary>
+    public void SpawnEnemyOnServer(Vector3 spawnPosition, float yRot, int enemyNumber = -1)
+    {
+        GameObject prefab = currentLevel.Enemies[enemyNumber].enemyType.enemyPrefab;
+        GameObject enemy = Instantiate(prefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f));
+        enemy.GetComponent<NetworkObject>().Spawn(true);
+        if (enemy) SpawnedEnemies.Add(enemy.GetComponent<EnemyAI>());
+    }
+
+    public void RefreshEnemiesList() => SpawnedEnemies.RemoveAll(e => e == null);
 
     /// <summary>The game calls this when the level's floor is generated.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -139,6 +153,8 @@ public class HUDManager : NetworkBehaviour
         string text = chatTextField.text;
         chatTextField.text = "";
         if (!string.IsNullOrWhiteSpace(text)) sentChat.Add(text);
+        PlayerControllerB player = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        if (player != null) player.isTypingChat = false;
     }
 
     /// <summary>Chat lines sent to the other players.</summary>
@@ -251,5 +267,52 @@ namespace GameNetcodeStuff
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         void Update() { }
+    }
+}
+
+/// <summary>
+/// The moon's mold: GenerateMold grows spores around a start point at once, each one recorded in
+/// generatedMold, under moldContainer and in the grass instancer's positions.
+/// </summary>
+public class MoldSpreadManager : MonoBehaviour
+{
+    public class GrassInstancer
+    {
+        public List<Vector3> batchedPositions = new List<Vector3>();
+        public void ClearBatchedMeshes() => batchedPositions.Clear();
+    }
+
+    public List<GameObject> generatedMold = new List<GameObject>();
+    public Transform moldContainer;
+    public GrassInstancer grassInstancer = new GrassInstancer();
+    public int mostSurroundingSpores;
+    public Vector3 mostHiddenPosition;
+    public bool finishedGeneratingMold;
+
+    public void GenerateMold(Vector3 startPosition, int iterations)
+    {
+        for (int i = 0; i < iterations * 3; i++)
+        {
+            float angle = i * 2.4f;
+            Vector3 position = startPosition + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * (1f + i * 0.4f);
+            GameObject spore = new GameObject("MoldSpore");
+            spore.transform.SetParent(moldContainer, false);
+            spore.transform.position = position;
+            spore.AddComponent<MeshRenderer>();
+            generatedMold.Add(spore);
+            grassInstancer.batchedPositions.Add(position);
+        }
+        mostSurroundingSpores = iterations * 3;
+        mostHiddenPosition = startPosition;
+        finishedGeneratingMold = true;
+    }
+
+    public void ResetMoldData()
+    {
+        foreach (GameObject spore in generatedMold) if (spore != null) Destroy(spore);
+        generatedMold.Clear();
+        grassInstancer.ClearBatchedMeshes();
+        mostSurroundingSpores = 0;
+        finishedGeneratingMold = false;
     }
 }

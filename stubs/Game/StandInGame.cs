@@ -141,7 +141,18 @@ namespace StandIn
         }
 
         public static void DamageLocalPlayer(int damage) => LocalPlayer?.DamagePlayer(damage);
-        public static void KillLocalPlayer() => LocalPlayer?.KillPlayer(Vector3.zero);
+        /// <summary>
+        /// The game kills the local player: an enemy within three units does it with its own kill,
+        /// if it has one; otherwise the player just dies.
+        /// </summary>
+        public static void KillLocalPlayer()
+        {
+            PlayerControllerB player = LocalPlayer;
+            if (player == null) return;
+            EnemyAI killer = Object.FindObjectsOfType<EnemyAI>().Where(e => !e.isEnemyDead && Vector3.Distance(e.transform.position, player.transform.position) <= 3f)
+                .OrderBy(e => Vector3.Distance(e.transform.position, player.transform.position)).FirstOrDefault();
+            if (killer == null || !killer.TryKillPlayerInReach(player)) player.KillPlayer(Vector3.zero);
+        }
         public static void DropLocalPlayer() { if (LocalPlayer != null) LocalPlayer.transform.position += Vector3.down * 50f; }
         public static void WalkLocalPlayer(float dx, float dz) { if (LocalPlayer != null) LocalPlayer.transform.position += new Vector3(dx, 0f, dz); }
 

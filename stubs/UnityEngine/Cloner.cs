@@ -30,7 +30,7 @@ namespace UnityEngine
             foreach (KeyValuePair<Object, Object> pair in map)
                 if (pair.Key is Component && !(pair.Key is Transform)) CopyFields(pair.Key, pair.Value, typeof(Component), map);
             if (parent != null) root.transform.SetParent(parent, false);
-            if (root.activeInHierarchy)
+            if (root.activeInHierarchy && !root.isAsset)
                 foreach (Component c in root.GetComponentsInChildren<Component>(false)) Messages.Wake(c);
             return map[original];
         }
@@ -74,6 +74,12 @@ namespace UnityEngine
             {
                 IList copy = (IList)Activator.CreateInstance(value.GetType());
                 foreach (object item in list) copy.Add(Remap(item, map));
+                return copy;
+            }
+            if (value is IDictionary dictionary && value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(Dictionary<,>))
+            {
+                IDictionary copy = (IDictionary)Activator.CreateInstance(value.GetType());
+                foreach (DictionaryEntry entry in dictionary) copy[Remap(entry.Key, map)] = Remap(entry.Value, map);
                 return copy;
             }
             return value;

@@ -126,14 +126,14 @@ namespace UnityEngine
             if (active == value) return;
             bool before = activeInHierarchy;
             active = value;
-            if (before != activeInHierarchy) Messages.ActivationChanged(this, !before);
+            if (before != activeInHierarchy && !isAsset) Messages.ActivationChanged(this, !before);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
             Component c = AddComponentInternal(type);
-            if (activeInHierarchy) Messages.Wake(c);
+            if (activeInHierarchy && !isAsset) Messages.Wake(c);
             return c;
         }
         internal Component AddComponentInternal(Type type)
