@@ -32,6 +32,9 @@ namespace PracticeSandbox
             if (!PracticeActive) return;
 
             float now = Time.realtimeSinceStartup;
+            RunTickStep("special spawn groups", ResolvePendingSpecialSpawnGroupsIfNeeded);
+            RunTickStep("sapsucker homes", ProcessPendingGiantKiwiHomeRestores);
+
             if (now >= nextRuntimeDriverDiagTime)
             {
                 nextRuntimeDriverDiagTime = now + 30f;

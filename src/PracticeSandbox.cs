@@ -624,6 +624,31 @@ namespace PracticeSandbox
         }
     }
 
+    /// <summary>
+    /// Once the Giant Sapsucker has placed its nest, the practice layout moves the nest and eggs
+    /// beside its home in the red area.
+    /// </summary>
+    [HarmonyPatch]
+    internal static class GiantKiwiNestPlacementPatch
+    {
+        private static IEnumerable<MethodBase> TargetMethods()
+        {
+            Type type = AccessTools.TypeByName("GiantKiwiAI");
+            if (type == null) yield break;
+
+            foreach (MethodInfo method in type.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
+            {
+                if (!method.IsStatic && method.Name == "PlaceBirdNest") yield return method;
+            }
+        }
+
+        [HarmonyPostfix]
+        private static void Postfix(object __instance, MethodBase __originalMethod)
+        {
+            PracticeController.ApplyPracticeGiantKiwiNestPositionAfterSpawn(__instance, (__originalMethod?.Name ?? "<unknown>") + " postfix");
+        }
+    }
+
     [HarmonyPatch]
     internal static class MouthDogLifecycleDiagnosticPatch
     {

@@ -557,17 +557,22 @@ public class RedLocustBees : EnemyAI
     }
 }
 
-/// <summary>The giant sapsucker: it takes its nest when it spawns and lays its eggs there.</summary>
+/// <summary>The giant sapsucker: it takes its nest when it spawns and lays its eggs there when it starts.</summary>
 public class GiantKiwiAI : EnemyAI
 {
     public GameObject birdNest;
     public List<GrabbableObject> eggs = new List<GrabbableObject>();
     public Item eggItem;
 
-    public override void OnNetworkSpawn()
+    public override void Start()
     {
-        base.OnNetworkSpawn();
-        if (nestObject == null || eggItem == null) return;
+        base.Start();
+        if (nestObject != null) PlaceBirdNest();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PlaceBirdNest()
+    {
         birdNest = nestObject.gameObject;
         for (int i = 0; i < 3; i++)
         {

@@ -51,6 +51,9 @@ public class SelectableLevel : ScriptableObject
     public List<SpawnableEnemyWithRarity> OutsideEnemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableEnemyWithRarity> DaytimeEnemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableItemWithRarity> spawnableScrap = new List<SpawnableItemWithRarity>();
+    public bool canSpawnMold;
+    public int moldSpreadIterations;
+    public int moldStartPosition;
 }
 
 public class GrabbableObject : NetworkBehaviour

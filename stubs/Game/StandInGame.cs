@@ -60,7 +60,10 @@ namespace StandIn
             round.levels = new[] { GameAssets.Level };
             round.currentLevel = GameAssets.Level;
             round.elevatorTransform = ship.transform;
-            Child(systems, "RoundManager", Vector3.zero).AddComponent<RoundManager>().currentLevel = GameAssets.Level;
+            RoundManager roundManager = Child(systems, "RoundManager", Vector3.zero).AddComponent<RoundManager>();
+            roundManager.currentLevel = GameAssets.Level;
+            roundManager.moldManager = Child(systems, "MoldSpreadManager", Vector3.zero).AddComponent<MoldSpreadManager>();
+            roundManager.moldManager.moldContainer = Child(systems, "MoldContainer", Vector3.zero).transform;
             Child(systems, "TimeOfDay", Vector3.zero).AddComponent<TimeOfDay>().sunAnimator = sun;
 
             GameObject canvasObject = Child(Child(systems, "UI", Vector3.zero), "Canvas", new Vector3(0f, 0f, 0f));
@@ -115,7 +118,7 @@ namespace StandIn
         {
             Terminal terminal = Object.FindObjectOfType<Terminal>();
             if (terminal == null) return "";
-            terminal.screenText.text += text;
+            terminal.screenText.text += (terminal.screenText.text.Length > 0 ? "\n" : "") + text;
             terminal.textAdded = text.Length;
             terminal.OnSubmit();
             return terminal.screenText.text;

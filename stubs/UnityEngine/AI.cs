@@ -103,6 +103,7 @@ namespace UnityEngine.AI
     {
         const float OnMeshTolerance = 0.3f;
         Vector3 target;
+        bool placed;
 
         public float speed { get; set; } = 3.5f;
         public float acceleration { get; set; } = 8f;
@@ -134,9 +135,17 @@ namespace UnityEngine.AI
         }
         public void ResetPath() => hasPath = false;
 
-        /// <summary>One frame's straight-line step toward the destination, kept on the mesh.</summary>
+        /// <summary>
+        /// One frame's straight-line step toward the destination, kept on the mesh. In its first
+        /// frame a new agent is placed on the mesh below it, as the engine places a new agent.
+        /// </summary>
         internal void Step()
         {
+            if (!placed && isActiveAndEnabled)
+            {
+                placed = true;
+                if (!isOnNavMesh && NavMesh.SamplePosition(transform.position, out NavMeshHit below, 5f, ~0)) transform.position = below.position;
+            }
             if (!isActiveAndEnabled || !hasPath || !updatePosition || !NavMesh.SamplePosition(target, out NavMeshHit goal, 100f, ~0)) { velocity = Vector3.zero; return; }
             Vector3 from = transform.position;
             Vector3 flat = new Vector3(goal.position.x - from.x, 0f, goal.position.z - from.z);
