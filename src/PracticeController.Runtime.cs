@@ -32,6 +32,11 @@ namespace PracticeSandbox
             if (!PracticeActive) return;
 
             float now = Time.realtimeSinceStartup;
+            // The player watchdogs do not check the session themselves.
+            RunTickStep("pending rescue", ProcessPendingLocalPlayerRescue);
+            RunTickStep("invincible", MaintainLocalPlayerInvincibleIfEnabled);
+            RunTickStep("critical visual gate", ApplyCriticalVisualHealthGate);
+            RunTickStep("fox rescue resets", ProcessPendingBushWolfPostRescueResets);
             RunTickStep("special spawn groups", ResolvePendingSpecialSpawnGroupsIfNeeded);
             RunTickStep("sapsucker homes", ProcessPendingGiantKiwiHomeRestores);
 
@@ -49,6 +54,7 @@ namespace PracticeSandbox
                 RunTickStep("late world cleanup", RunLateWorldCleanupIfDue);
                 RunTickStep("loose item cleanup", MaintainPracticeInitialLooseItemCleanup);
                 RunTickStep("terminal", MaintainShipTerminalInteraction);
+                RunTickStep("keep alive", KeepLocalPlayerAliveButNotAlwaysHealed);
             }
 
             if (now >= nextNoonTimeForceTime)
@@ -59,8 +65,9 @@ namespace PracticeSandbox
 
             if (now >= nextSlowTickTime)
             {
-                nextSlowTickTime = now + 5f;
+                nextSlowTickTime = now + 1f;
                 RunTickStep("weather", () => DisablePracticeWeatherAndAmbientEffects("runtime slow tick"));
+                RunTickStep("rescue", RescueLocalPlayerIfNeeded);
             }
         }
 

@@ -569,6 +569,46 @@ namespace PracticeSandbox
     }
 
     /// <summary>
+    /// God mode and auto-rescue act on a real hit: the hit is skipped when either takes it over,
+    /// and god mode heals again after any hit that went through.
+    /// </summary>
+    [HarmonyPatch(typeof(PlayerControllerB), "DamagePlayer")]
+    internal static class PlayerDamagePatch
+    {
+        [HarmonyPrefix]
+        private static bool Prefix(PlayerControllerB __instance, int damageNumber)
+        {
+            return !(PracticeController.ShouldBlockPlayerDamage(__instance) || PracticeController.ShouldAutoRescueLethalDamage(__instance, damageNumber, "DamagePlayer"));
+        }
+
+        [HarmonyPostfix]
+        private static void Postfix(PlayerControllerB __instance)
+        {
+            PracticeController.ForceHealAfterBlockedDamage(__instance);
+        }
+    }
+
+    [HarmonyPatch(typeof(PlayerControllerB), "KillPlayer")]
+    internal static class PlayerKillPatch
+    {
+        [HarmonyPrefix]
+        private static bool Prefix(PlayerControllerB __instance)
+        {
+            return !(PracticeController.ShouldBlockPlayerKill(__instance, "KillPlayer") || PracticeController.ShouldAutoRescueKill(__instance, "KillPlayer"));
+        }
+    }
+
+    [HarmonyPatch(typeof(PlayerControllerB), "Update")]
+    internal static class PlayerUpdatePatch
+    {
+        [HarmonyPostfix]
+        private static void Postfix(PlayerControllerB __instance)
+        {
+            PracticeController.MaintainLocalPlayerInvincibleAfterPlayerUpdate(__instance);
+        }
+    }
+
+    /// <summary>
     /// The ship terminal's entry: a practice reply replaces the game's parse of the typed
     /// sentence; null lets the game's own parser run.
     /// </summary>

@@ -141,8 +141,16 @@ public class HUDManager : NetworkBehaviour
     void Awake() => Instance = this;
 
     public int shownHealth = 100;
+    public Animator HUDAnimator;
+    public bool playerIsCriticallyInjured;
+    public CanvasGroup selfRedCanvasGroup;
+    public AudioSource CriticalInjuryAudioSustain;
 
-    public void UpdateHealthUI(int health, bool hurtPlayer = true) => shownHealth = health;
+    public void UpdateHealthUI(int health, bool hurtPlayer = true)
+    {
+        shownHealth = health;
+        if (hurtPlayer) HUDAnimator.SetTrigger("takeDamage");
+    }
 
     public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "")
     {
@@ -221,13 +229,24 @@ namespace GameNetcodeStuff
     {
         public GrabbableObject[] ItemSlots = new GrabbableObject[4];
         public GrabbableObject currentlyHeldObjectServer;
+        public GrabbableObject currentlyHeldObject;
+        public GrabbableObject currentlyGrabbingObject;
+        public bool isHoldingObject;
+        public bool twoHanded;
         public int health = 100;
         public bool isPlayerDead;
+        public bool isPlayerControlled = true;
         public bool criticallyInjured;
         public bool bleedingHeavily;
+        public float criticallyInjuredTime;
+        public bool isMovementHindered;
         public float sprintMeter = 1f;
         public bool isExhausted;
         public bool isTypingChat;
+        public bool inSpecialInteractAnimation;
+        public bool inAnimationWithEnemy;
+        public bool disableMoveInput;
+        public float fallValue;
         public ulong playerClientId;
         public string playerUsername = "Player";
         public Image sprintMeterUI;
@@ -243,8 +262,7 @@ namespace GameNetcodeStuff
             if (health - damageNumber <= 0 && !criticallyInjured && damageNumber < 50)
             {
                 health = 5;
-                criticallyInjured = true;
-                bleedingHeavily = true;
+                MakeCriticallyInjured(true);
             }
             else
             {
@@ -260,6 +278,19 @@ namespace GameNetcodeStuff
             if (isPlayerDead) return;
             health = 0;
             isPlayerDead = true;
+        }
+
+        /// <summary>Bleeding, limping, and the HUD's red critical overlay and sound.</summary>
+        public void MakeCriticallyInjured(bool enable)
+        {
+            criticallyInjured = enable;
+            bleedingHeavily = enable;
+            GetComponentInChildren<Animator>()?.SetBool("Limp", enable);
+            HUDManager hud = HUDManager.Instance;
+            if (hud == null) return;
+            hud.playerIsCriticallyInjured = enable;
+            hud.selfRedCanvasGroup.alpha = enable ? 1f : 0f;
+            if (enable) { hud.HUDAnimator.SetTrigger("CriticalHit"); hud.CriticalInjuryAudioSustain.Play(); }
         }
 
         public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true)

@@ -69,6 +69,11 @@ namespace StandIn
             GameObject canvasObject = Child(Child(systems, "UI", Vector3.zero), "Canvas", new Vector3(0f, 0f, 0f));
             canvasObject.AddComponent<Canvas>();
             HUDManager hud = canvasObject.AddComponent<HUDManager>();
+            hud.HUDAnimator = canvasObject.AddComponent<Animator>();
+            foreach (string trigger in new[] { "takeDamage", "CriticalHit", "HealFromCritical" }) hud.HUDAnimator.AddParameter(trigger, AnimatorControllerParameterType.Trigger);
+            hud.selfRedCanvasGroup = Child(canvasObject, "SelfRed", Vector3.zero).AddComponent<CanvasGroup>();
+            hud.selfRedCanvasGroup.alpha = 0f;
+            hud.CriticalInjuryAudioSustain = canvasObject.AddComponent<AudioSource>();
             hud.chatTextField = Child(canvasObject, "ChatInput", Vector3.zero).AddComponent<TMP_InputField>();
             TextMeshProUGUI chatText = Child(canvasObject, "ChatText", Vector3.zero).AddComponent<TextMeshProUGUI>();
             chatText.font = GameAssets.HudFont;
@@ -81,6 +86,7 @@ namespace StandIn
             GameObject playerObject = new GameObject("Player");
             playerObject.transform.position = new Vector3(0f, 0.1f, 0f);
             playerObject.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
+            Child(playerObject, "PlayerModel", Vector3.zero).AddComponent<Animator>().AddParameter("Limp", AnimatorControllerParameterType.Bool);
             PlayerControllerB player = playerObject.AddComponent<PlayerControllerB>();
             player.playerUsername = "Host";
             player.sprintMeterUI = sprintImage;
