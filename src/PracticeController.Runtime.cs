@@ -29,9 +29,17 @@ namespace PracticeSandbox
 
             RunTickStep("toggle key", HandlePracticeToggleKey);
             RunTickStep("session", MaintainPracticeSession);
+
+            // Both overlays also clear themselves when no session is active.
+            float now = Time.realtimeSinceStartup;
+            RunTickStep("visuals", PluginVisualTick);
+            if (now >= nextStatsHudUpdateTime)
+            {
+                nextStatsHudUpdateTime = now + 0.05f;
+                RunTickStep("stats overlay", DrawPracticeStatsOverlay);
+            }
             if (!PracticeActive) return;
 
-            float now = Time.realtimeSinceStartup;
             // The player watchdogs do not check the session themselves.
             RunTickStep("pending rescue", ProcessPendingLocalPlayerRescue);
             RunTickStep("invincible", MaintainLocalPlayerInvincibleIfEnabled);

@@ -140,6 +140,17 @@ namespace UnityEngine
         {
             Component c = (Component)Activator.CreateInstance(type, true);
             c.owner = this;
+            if (c is Transform replacement && components.Count > 0)
+            {
+                // A RectTransform takes the place of the plain Transform, as in the engine.
+                Transform old = transform;
+                replacement.localPos = old.localPos; replacement.localRot = old.localRot; replacement.localScl = old.localScl;
+                replacement.parentTransform = old.parentTransform;
+                if (old.parentTransform != null) old.parentTransform.children[old.parentTransform.children.IndexOf(old)] = replacement;
+                foreach (Transform child in old.children) { child.parentTransform = replacement; replacement.children.Add(child); }
+                components[0] = replacement;
+                return replacement;
+            }
             components.Add(c);
             return c;
         }
