@@ -126,7 +126,9 @@ namespace PracticeSandbox
             // are blocked, and players and items are let through by per-pair IgnoreCollision calls
             // instead.
             GameObject go = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            go.name = name;
+            // The Practice prefix keeps the world cleanup passes from hiding a part, as they
+            // would the floor, whose name holds "floor".
+            go.name = "Practice " + name;
             go.transform.position = position;
             go.transform.rotation = rotation;
             go.transform.localScale = scale;

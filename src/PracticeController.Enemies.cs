@@ -150,6 +150,7 @@ internal static partial class PracticeController
         {
             return;
         }
+        nextEnemyRescanTime = Time.realtimeSinceStartup + 1f;
 
         var changed = false;
         foreach (var enemy in UnityEngine.Object.FindObjectsOfType<EnemyAI>(true))

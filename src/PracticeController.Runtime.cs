@@ -45,6 +45,8 @@ namespace PracticeSandbox
             RunTickStep("invincible", MaintainLocalPlayerInvincibleIfEnabled);
             RunTickStep("critical visual gate", ApplyCriticalVisualHealthGate);
             RunTickStep("fox rescue resets", ProcessPendingBushWolfPostRescueResets);
+            RunTickStep("fast boundary", PluginFastBoundaryTick);
+            RunTickStep("awareness", SuppressEnemyAwarenessIfPlayerOutsideRedArea);
             RunTickStep("special spawn groups", ResolvePendingSpecialSpawnGroupsIfNeeded);
             RunTickStep("sapsucker homes", ProcessPendingGiantKiwiHomeRestores);
 
@@ -59,6 +61,8 @@ namespace PracticeSandbox
                 nextRuntimeTickTime = now + 0.25f;
                 if (!ArenaCreated && now >= arenaCreationAllowedTime)
                     RunTickStep("arena", () => TryCreatePracticeArenaSafely("runtime tick fallback", false, true));
+                RunTickStep("enemy tracking", () => RefreshEnemyTracking(false));
+                RunTickStep("enemy area", KeepEnemiesInsideEnemyArea);
                 RunTickStep("late world cleanup", RunLateWorldCleanupIfDue);
                 RunTickStep("loose item cleanup", MaintainPracticeInitialLooseItemCleanup);
                 RunTickStep("terminal", MaintainShipTerminalInteraction);

@@ -312,6 +312,15 @@ public class MouthDogAI : EnemyAI
     public int stunnedIndefinitely;
     public PlayerControllerB stunnedByPlayer;
 
+    /// <summary>The dog hunts by sound: each noise raises its suspicion.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesNoisePlayedInOneSpot = 0, int noiseID = 0)
+    {
+        base.DetectNoise(noisePosition, noiseLoudness, timesNoisePlayedInOneSpot, noiseID);
+        suspicionLevel += noiseLoudness;
+        if (targetPlayer != null) hasEnteredChaseMode = true;
+    }
+
     public override void Update()
     {
         base.Update();
