@@ -45,6 +45,7 @@ namespace PracticeSandbox
             RunTickStep("invincible", MaintainLocalPlayerInvincibleIfEnabled);
             RunTickStep("critical visual gate", ApplyCriticalVisualHealthGate);
             RunTickStep("fox rescue resets", ProcessPendingBushWolfPostRescueResets);
+            RunTickStep("masked resets", ProcessPendingMaskedKillResets);
             RunTickStep("fast boundary", PluginFastBoundaryTick);
             RunTickStep("awareness", SuppressEnemyAwarenessIfPlayerOutsideRedArea);
             RunTickStep("special spawn groups", ResolvePendingSpecialSpawnGroupsIfNeeded);
@@ -63,6 +64,7 @@ namespace PracticeSandbox
                     RunTickStep("arena", () => TryCreatePracticeArenaSafely("runtime tick fallback", false, true));
                 RunTickStep("enemy tracking", () => RefreshEnemyTracking(false));
                 RunTickStep("enemy area", KeepEnemiesInsideEnemyArea);
+                RunTickStep("special enemies", MaintainSpecialEnemyPracticeBehaviour);
                 RunTickStep("late world cleanup", RunLateWorldCleanupIfDue);
                 RunTickStep("loose item cleanup", MaintainPracticeInitialLooseItemCleanup);
                 RunTickStep("terminal", MaintainShipTerminalInteraction);

@@ -689,6 +689,53 @@ namespace PracticeSandbox
         }
     }
 
+    /// <summary>
+    /// The masked enemy's kill lifecycle: its finished kill animation rearms it, and while that
+    /// rearm is pending its touch does not start a new kill.
+    /// </summary>
+    [HarmonyPatch]
+    internal static class MaskedLifecyclePatch
+    {
+        private static IEnumerable<MethodBase> TargetMethods()
+        {
+            Type type = AccessTools.TypeByName("MaskedPlayerEnemy");
+            if (type == null) yield break;
+
+            foreach (MethodInfo method in type.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
+            {
+                if (!method.IsStatic && method.Name == "FinishKillAnimation") yield return method;
+            }
+        }
+
+        [HarmonyPostfix]
+        private static void Postfix(object __instance, MethodBase __originalMethod)
+        {
+            PracticeController.OnMaskedLifecyclePostfix(__instance as EnemyAI, __originalMethod?.Name ?? "<unknown>");
+        }
+    }
+
+    [HarmonyPatch]
+    internal static class MaskedCollisionGuardPatch
+    {
+        private static IEnumerable<MethodBase> TargetMethods()
+        {
+            Type type = AccessTools.TypeByName("MaskedPlayerEnemy");
+            if (type == null) yield break;
+
+            foreach (MethodInfo method in type.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
+            {
+                ParameterInfo[] parameters = method.GetParameters();
+                if (!method.IsStatic && method.Name == "OnCollideWithPlayer" && parameters.Length == 1 && parameters[0].ParameterType == typeof(Collider)) yield return method;
+            }
+        }
+
+        [HarmonyPrefix]
+        private static bool Prefix(object __instance, Collider other)
+        {
+            return !PracticeController.ShouldBlockMaskedCollisionDuringInvRecovery(__instance as EnemyAI, other);
+        }
+    }
+
     [HarmonyPatch]
     internal static class MouthDogLifecycleDiagnosticPatch
     {

@@ -144,8 +144,7 @@ public abstract class KillingEnemyAI : EnemyAI
     }
 
     /// <summary>The kill is over; after a kill the enemy has lost its target.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void FinishKillAnimation(bool killedPlayer)
+    public virtual void FinishKillAnimation(bool killedPlayer)
     {
         inKillAnimation = false;
         inSpecialAnimation = false;
@@ -179,6 +178,9 @@ public class MaskedPlayerEnemy : KillingEnemyAI
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void FinishKillAnimation(bool killedPlayer) => base.FinishKillAnimation(killedPlayer);
+
     /// <summary>Touching a player starts the kill.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnCollideWithPlayer(Collider other) => TryKillPlayerInReach(other.GetComponentInParent<PlayerControllerB>());
@@ -199,7 +201,7 @@ public class FlowermanAI : KillingEnemyAI
     public void StartKillAnimation(int playerObjectId) => StartKill(StartOfRound.Instance.allPlayerScripts[playerObjectId]);
 }
 
-/// <summary>The Maneater: a baby (state 0) that becomes an adult (state 3) and only then kills.</summary>
+/// <summary>The Maneater: a baby (state 0) that becomes an adult (state 1 and up) and only then hunts and kills.</summary>
 public class CaveDwellerAI : KillingEnemyAI
 {
     public int focusLevel;
@@ -224,13 +226,13 @@ public class CaveDwellerAI : KillingEnemyAI
 
     public override void Update()
     {
-        if (currentBehaviourStateIndex < 3) { movingTowardsTargetPlayer = false; moveTowardsDestination = false; }
+        if (currentBehaviourStateIndex < 1) { movingTowardsTargetPlayer = false; moveTowardsDestination = false; }
         base.Update();
     }
 
     public override bool TryKillPlayerInReach(PlayerControllerB player)
     {
-        if (currentBehaviourStateIndex < 3) return false;
+        if (currentBehaviourStateIndex < 1) return false;
         KillPlayerAnimationServerRpc((int)player.playerClientId);
         return inKillAnimation;
     }
@@ -243,6 +245,9 @@ public class CaveDwellerAI : KillingEnemyAI
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CancelKillAnimationClientRpc() => CancelSpecialAnimationWithPlayer();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void FinishKillAnimation(bool killedPlayer) => base.FinishKillAnimation(killedPlayer);
 }
 
 public class CrawlerAI : EnemyAI { }

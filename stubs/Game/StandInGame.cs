@@ -151,15 +151,15 @@ namespace StandIn
 
         public static void DamageLocalPlayer(int damage) => LocalPlayer?.DamagePlayer(damage);
         /// <summary>
-        /// The game kills the local player: an enemy within three units does it with its own kill,
-        /// if it has one; otherwise the player just dies.
+        /// The game kills the local player: an enemy within four units (across the ground) does it
+        /// with its own kill, if it has one; otherwise the player just dies.
         /// </summary>
         public static void KillLocalPlayer()
         {
             PlayerControllerB player = LocalPlayer;
             if (player == null) return;
-            EnemyAI killer = Object.FindObjectsOfType<EnemyAI>().Where(e => !e.isEnemyDead && Vector3.Distance(e.transform.position, player.transform.position) <= 3f)
-                .OrderBy(e => Vector3.Distance(e.transform.position, player.transform.position)).FirstOrDefault();
+            EnemyAI killer = Object.FindObjectsOfType<EnemyAI>().Where(e => !e.isEnemyDead && Across(e.transform.position, player.transform.position) <= 4f)
+                .OrderBy(e => Across(e.transform.position, player.transform.position)).FirstOrDefault();
             if (killer == null || !killer.TryKillPlayerInReach(player)) player.KillPlayer(Vector3.zero);
         }
         public static void DropLocalPlayer() { if (LocalPlayer != null) LocalPlayer.transform.position += Vector3.down * 50f; }
@@ -192,6 +192,8 @@ namespace StandIn
                 lines.Add($"object {group.Key} x{group.Count()}");
             return lines;
         }
+
+        static float Across(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
 
         internal static GameObject Child(GameObject parent, string name, Vector3 localPosition)
         {
