@@ -563,6 +563,10 @@ namespace PracticeSandbox
                 {
                     ConfigureJesterPreCrankMode(enemy, context);
                 }
+                else if (jesterSpawnMode == PracticeJesterSpawnMode.Immediate)
+                {
+                    ForceJesterPracticeMode(enemy, context);
+                }
             }
 
             if (IsMouthDogLike(enemy))

@@ -419,6 +419,8 @@ namespace PracticeSandbox
                 var detail = $"spawn animator recovered id={id} changed={changed} actions={(actions.Count == 0 ? "none" : string.Join(",", actions))} syntheticNoise=false animator={DescribeEnemyAnimatorSnapshot(enemy)}";
                 Plugin.Log.LogWarning("[DogFix][SPAWN] " + detail);
             }
+
+            MaintainDogAnimatorMotionAssist(enemy, context);
         }
 
         internal static void SynchronizeDogLungeAnimator(EnemyAI enemy, string context)

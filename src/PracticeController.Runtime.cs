@@ -65,6 +65,7 @@ namespace PracticeSandbox
                 RunTickStep("enemy tracking", () => RefreshEnemyTracking(false));
                 RunTickStep("enemy area", KeepEnemiesInsideEnemyArea);
                 RunTickStep("special enemies", MaintainSpecialEnemyPracticeBehaviour);
+                RunTickStep("baboon hawk group", MaintainPendingBaboonHawkGrouping);
                 RunTickStep("late world cleanup", RunLateWorldCleanupIfDue);
                 RunTickStep("loose item cleanup", MaintainPracticeInitialLooseItemCleanup);
                 RunTickStep("terminal", MaintainShipTerminalInteraction);

@@ -736,6 +736,61 @@ namespace PracticeSandbox
         }
     }
 
+    /// <summary>
+    /// The Jester's initial values: a reset after it has popped is skipped in practice, and each
+    /// completed initialization gets the crank/pop sequence assist.
+    /// </summary>
+    [HarmonyPatch]
+    internal static class JesterInitialValuesPatch
+    {
+        private static IEnumerable<MethodBase> TargetMethods()
+        {
+            Type type = AccessTools.TypeByName("JesterAI");
+            if (type == null) yield break;
+
+            foreach (MethodInfo method in type.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
+            {
+                if (!method.IsStatic && method.Name == "SetJesterInitialValues") yield return method;
+            }
+        }
+
+        [HarmonyPrefix]
+        private static bool Prefix(object __instance)
+        {
+            return PracticeController.ShouldAllowJesterSetInitialValues(__instance as EnemyAI);
+        }
+
+        [HarmonyPostfix]
+        private static void Postfix(object __instance)
+        {
+            PracticeController.OnJesterSetInitialValuesPostfix(__instance as EnemyAI);
+        }
+    }
+
+    /// <summary>
+    /// An Old Bird missile that reaches the practice platform or its edge walls explodes there.
+    /// </summary>
+    [HarmonyPatch]
+    internal static class OldBirdMissileFlightPatch
+    {
+        private static IEnumerable<MethodBase> TargetMethods()
+        {
+            Type type = AccessTools.TypeByName("RadMechMissile");
+            if (type == null) yield break;
+
+            foreach (MethodInfo method in type.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
+            {
+                if (!method.IsStatic && method.Name == "FlyStep") yield return method;
+            }
+        }
+
+        [HarmonyPrefix]
+        private static bool Prefix(object __instance)
+        {
+            return !PracticeController.TryHandlePracticeOldBirdMissileSurfaceCollision(__instance);
+        }
+    }
+
     [HarmonyPatch]
     internal static class MouthDogLifecycleDiagnosticPatch
     {
@@ -801,8 +856,19 @@ namespace PracticeSandbox
         }
     }
 
+    [HarmonyPatch]
     internal static class JesterLifecycleDiagnosticPatch
     {
+        /// <summary>
+        /// Harmony refuses a patch class whose TargetMethods yields nothing, so without
+        /// diagnostics the class is skipped here.
+        /// </summary>
+        [HarmonyPrepare]
+        private static bool Prepare()
+        {
+            return PracticeController.DiagnosticsEnabled;
+        }
+
         private static IEnumerable<MethodBase> TargetMethods()
         {
             if (!PracticeController.DiagnosticsEnabled) yield break;

@@ -266,9 +266,9 @@ public class JesterAI : EnemyAI
     public bool targetingPlayer;
     public bool inKillAnimation;
 
-    public override void Start()
+    public override void OnNetworkSpawn()
     {
-        base.Start();
+        base.OnNetworkSpawn();
         SetJesterInitialValues();
     }
 
@@ -279,8 +279,9 @@ public class JesterAI : EnemyAI
         popUpTimer = 8f;
         noPlayersToChaseTimer = 0f;
         targetingPlayer = false;
-        creatureAnimator?.SetBool("turningCrank", false);
-        creatureAnimator?.SetBool("poppedOut", false);
+        Animator animator = GetComponentInChildren<Animator>();
+        animator.SetBool("turningCrank", false);
+        animator.SetBool("poppedOut", false);
     }
 
     public override void Update()

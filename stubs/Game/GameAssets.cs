@@ -52,6 +52,8 @@ namespace StandIn
                     a.AddParameter("inSpawningAnimation", AnimatorControllerParameterType.Bool);
                     a.AddParameter("stunned", AnimatorControllerParameterType.Bool);
                     a.AddParameter("Lunge", AnimatorControllerParameterType.Trigger);
+                    a.AddParameter("Chasing", AnimatorControllerParameterType.Bool);
+                    foreach (string blend in new[] { "VelocityX", "VelocityY", "speedOfMovement" }) a.AddParameter(blend, AnimatorControllerParameterType.Float);
                     a.SetBool("inSpawningAnimation", true);
                 });
                 MakeEnemy<BaboonBirdAI>(Level.OutsideEnemies, "Baboon hawk", null);
