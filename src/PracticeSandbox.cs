@@ -665,6 +665,20 @@ namespace PracticeSandbox
     }
 
     /// <summary>
+    /// The non-static methods of one name that a game type, found by name, declares itself; none
+    /// when the type is missing.
+    /// </summary>
+    internal static class PatchTargets
+    {
+        internal static IEnumerable<MethodBase> Declared(string typeName, string methodName)
+        {
+            Type type = AccessTools.TypeByName(typeName);
+            if (type == null) return Enumerable.Empty<MethodBase>();
+            return type.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly).Where(m => !m.IsStatic && m.Name == methodName);
+        }
+    }
+
+    /// <summary>
     /// Once the Giant Sapsucker has placed its nest, the practice layout moves the nest and eggs
     /// beside its home in the red area.
     /// </summary>
@@ -673,13 +687,7 @@ namespace PracticeSandbox
     {
         private static IEnumerable<MethodBase> TargetMethods()
         {
-            Type type = AccessTools.TypeByName("GiantKiwiAI");
-            if (type == null) yield break;
-
-            foreach (MethodInfo method in type.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
-            {
-                if (!method.IsStatic && method.Name == "PlaceBirdNest") yield return method;
-            }
+            return PatchTargets.Declared("GiantKiwiAI", "PlaceBirdNest");
         }
 
         [HarmonyPostfix]
@@ -698,13 +706,7 @@ namespace PracticeSandbox
     {
         private static IEnumerable<MethodBase> TargetMethods()
         {
-            Type type = AccessTools.TypeByName("MaskedPlayerEnemy");
-            if (type == null) yield break;
-
-            foreach (MethodInfo method in type.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
-            {
-                if (!method.IsStatic && method.Name == "FinishKillAnimation") yield return method;
-            }
+            return PatchTargets.Declared("MaskedPlayerEnemy", "FinishKillAnimation");
         }
 
         [HarmonyPostfix]
@@ -719,14 +721,7 @@ namespace PracticeSandbox
     {
         private static IEnumerable<MethodBase> TargetMethods()
         {
-            Type type = AccessTools.TypeByName("MaskedPlayerEnemy");
-            if (type == null) yield break;
-
-            foreach (MethodInfo method in type.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
-            {
-                ParameterInfo[] parameters = method.GetParameters();
-                if (!method.IsStatic && method.Name == "OnCollideWithPlayer" && parameters.Length == 1 && parameters[0].ParameterType == typeof(Collider)) yield return method;
-            }
+            return PatchTargets.Declared("MaskedPlayerEnemy", "OnCollideWithPlayer").Where(m => m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(Collider) }));
         }
 
         [HarmonyPrefix]
@@ -745,13 +740,7 @@ namespace PracticeSandbox
     {
         private static IEnumerable<MethodBase> TargetMethods()
         {
-            Type type = AccessTools.TypeByName("JesterAI");
-            if (type == null) yield break;
-
-            foreach (MethodInfo method in type.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
-            {
-                if (!method.IsStatic && method.Name == "SetJesterInitialValues") yield return method;
-            }
+            return PatchTargets.Declared("JesterAI", "SetJesterInitialValues");
         }
 
         [HarmonyPrefix]
@@ -775,13 +764,7 @@ namespace PracticeSandbox
     {
         private static IEnumerable<MethodBase> TargetMethods()
         {
-            Type type = AccessTools.TypeByName("RadMechMissile");
-            if (type == null) yield break;
-
-            foreach (MethodInfo method in type.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
-            {
-                if (!method.IsStatic && method.Name == "FlyStep") yield return method;
-            }
+            return PatchTargets.Declared("RadMechMissile", "FlyStep");
         }
 
         [HarmonyPrefix]

@@ -8,14 +8,6 @@ namespace PracticeSandbox.Tests
 {
     public class AssistTests : GameTest
     {
-        static PlayerControllerB Player => StandInGame.LocalPlayer;
-
-        static T Spawn<T>(string command) where T : EnemyAI
-        {
-            StandInGame.TypeInTerminal(command);
-            return Object.FindObjectsOfType<T>().Last();
-        }
-
         [Fact]
         public void JesterGoesFromBoxToCrankToPopAndChase()
         {
@@ -103,6 +95,21 @@ namespace PracticeSandbox.Tests
             Assert.Equal(1, bird.explosionsStarted);
             Assert.True(missile == null);
             Assert.Contains("[OldBirdMissile][IMPACT] Practice surface impact", LogText);
+        }
+
+        [Fact]
+        public void AFoxDraggingTheRescuedPlayerIsReleased()
+        {
+            BushWolfEnemy fox = Spawn<BushWolfEnemy>("kid");
+            Player.transform.position = fox.transform.position + new Vector3(-5f, 1.5f, 0f);
+            StandInGame.MakeNoiseAtLocalPlayer();
+            StandInGame.RunFrames(2);
+            Assert.True(fox.dragging && fox.currentBehaviourStateIndex == 2);
+            Wait(2f);
+            Assert.False(Player.isPlayerDead);
+            Assert.False(fox.dragging || fox.inKillAnimation);
+            Assert.Null(fox.tongueTarget);
+            Assert.Equal(0, fox.currentBehaviourStateIndex);
         }
 
         [Fact]

@@ -9,13 +9,6 @@ namespace PracticeSandbox.Tests
     public class ContainmentTests : GameTest
     {
         static readonly Vector3 EnemyAreaCenter = new Vector3(46f, 0f, 0f);
-        static PlayerControllerB Player => StandInGame.LocalPlayer;
-
-        static T Spawn<T>(string command) where T : EnemyAI
-        {
-            StandInGame.TypeInTerminal(command);
-            return Object.FindObjectsOfType<T>().Last();
-        }
 
         static float Outside(Component enemy) => Mathf.Abs((enemy.transform.position - EnemyAreaCenter).z) - 26f;
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using GameNetcodeStuff;
 using StandIn;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -50,6 +51,15 @@ namespace PracticeSandbox.Tests
         }
 
         protected static string LogText => PluginFixture.Log.ToString();
+
+        protected static PlayerControllerB Player => StandInGame.LocalPlayer;
+
+        /// <summary>Types the spawn command into the terminal and returns the newest enemy of the kind.</summary>
+        protected static T Spawn<T>(string command) where T : EnemyAI
+        {
+            StandInGame.TypeInTerminal(command);
+            return UnityEngine.Object.FindObjectsOfType<T>().Last();
+        }
 
         protected static void PressF6()
         {

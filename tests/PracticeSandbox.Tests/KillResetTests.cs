@@ -8,14 +8,6 @@ namespace PracticeSandbox.Tests
 {
     public class KillResetTests : GameTest
     {
-        static PlayerControllerB Player => StandInGame.LocalPlayer;
-
-        static T Spawn<T>(string command) where T : EnemyAI
-        {
-            StandInGame.TypeInTerminal(command);
-            return Object.FindObjectsOfType<T>().Last();
-        }
-
         static void StandBeside(EnemyAI enemy) => Player.transform.position = enemy.transform.position + new Vector3(1f, 0f, 0f);
 
         [Fact]

@@ -8,7 +8,6 @@ namespace PracticeSandbox.Tests
 {
     public class PlayerTests : GameTest
     {
-        static PlayerControllerB Player => StandInGame.LocalPlayer;
         static readonly Vector3 RespawnPoint = new Vector3(14f, -0.55f, 0f);
 
         [Fact]
