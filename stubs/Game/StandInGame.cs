@@ -37,7 +37,12 @@ namespace StandIn
         /// <summary>Hosts a new game: the ship with its terminal, the HUD and the local player.</summary>
         public static void Host()
         {
-            if (InGame) Leave();
+            if (InGame)
+            {
+                // Leaving takes the menu's frame before the new game exists.
+                Leave();
+                RunFrames(1);
+            }
             GameAssets.EnsureCreated();
             new GameObject("NetworkManager", typeof(NetworkManager));
             GameNetworkManager network = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();

@@ -1,4 +1,5 @@
 using StandIn;
+using UnityEngine;
 using Xunit;
 
 namespace PracticeSandbox.Tests
@@ -41,10 +42,21 @@ namespace PracticeSandbox.Tests
         public void FlipAndRegenRebuildTheArenaOnce()
         {
             Assert.StartsWith("Practice arena direction flipped", StandInGame.TypeInTerminal("flip"));
-            Assert.Equal(-55f, UnityEngine.Vector3.Dot(Objects("Practice Wide Blue Platform")[0].transform.position, StartOfRound.Instance.elevatorTransform.right), 2);
+            Assert.Equal(-55f, Vector3.Dot(Objects("Practice Wide Blue Platform")[0].transform.position, StartOfRound.Instance.elevatorTransform.right), 2);
             StandInGame.TypeInTerminal("regen");
             Assert.Single(Objects("Practice Wide Blue Platform"));
             StandInGame.TypeInTerminal("flip");
+        }
+
+        [Fact]
+        public void AHiddenShipTerminalIsTurnedBackOn()
+        {
+            Terminal terminal = Object.FindObjectOfType<Terminal>();
+            terminal.GetComponent<Collider>().enabled = false;
+            terminal.terminalTrigger.interactable = false;
+            Wait(1.1f);
+            Assert.True(terminal.GetComponent<Collider>().enabled && terminal.terminalTrigger.interactable);
+            Assert.Contains("[TerminalRestore] Re-enabled ship terminal parts: 2", LogText);
         }
     }
 }

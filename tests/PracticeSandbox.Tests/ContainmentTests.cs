@@ -96,5 +96,17 @@ namespace PracticeSandbox.Tests
             Wait(0.5f);
             Assert.True(Outside(snake) < 0f);
         }
+
+        [Fact]
+        public void AnEnemyTheGameSpawnsIsTrackedAndBoxed()
+        {
+            StandInGame.TypeInTerminal("hb");
+            int crawler = GameAssets.Level.Enemies.FindIndex(e => e.enemyType.enemyName == "Crawler");
+            RoundManager.Instance.SpawnEnemyOnServer(EnemyAreaCenter + new Vector3(5f, -1.8f, 5f), 0f, crawler);
+            Wait(1.1f);
+            Assert.Contains("Tracked enemy in practice mode: Crawler", LogText);
+            Assert.Equal(2, Object.FindObjectsOfType<GameObject>().Count(g => g.name.StartsWith("PracticeHitbox_")));
+            StandInGame.TypeInTerminal("hb");
+        }
     }
 }

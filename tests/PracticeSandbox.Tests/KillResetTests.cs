@@ -103,5 +103,18 @@ namespace PracticeSandbox.Tests
             Assert.True(Player.isPlayerDead);
             StandInGame.TypeInTerminal("rescue on");
         }
+
+        [Fact]
+        public void AMaskedBesideAPlayerWhoseDeathGodModeBlockedIsRearmedByTheFallback()
+        {
+            MaskedPlayerEnemy masked = Spawn<MaskedPlayerEnemy>("mas");
+            StandInGame.TypeInTerminal("god");
+            StandBeside(masked);
+            Player.KillPlayer(Vector3.zero);
+            Wait(2.2f);
+            Assert.Contains("FinishKillAnimation postfix was not observed; emergency fallback", LogText);
+            Assert.Contains("[MaskedDiag][REARM-SAFE]", LogText);
+            StandInGame.TypeInTerminal("god");
+        }
     }
 }

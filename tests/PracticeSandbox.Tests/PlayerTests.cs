@@ -93,5 +93,38 @@ namespace PracticeSandbox.Tests
             Assert.All(Player.ItemSlots, slot => Assert.Null(slot));
             Assert.Null(Player.currentlyHeldObjectServer);
         }
+
+        [Fact]
+        public void RecoveringFromCriticalHealthClearsTheHudOnceAndOneHpIsRescued()
+        {
+            StandInGame.TypeInTerminal("sethp 10");
+            StandInGame.DamageLocalPlayer(20);
+            Assert.True(HUDManager.Instance.playerIsCriticallyInjured);
+            StandInGame.TypeInTerminal("hp 50");
+            Wait(0.3f);
+            Assert.False(HUDManager.Instance.playerIsCriticallyInjured);
+            Assert.Equal(0f, HUDManager.Instance.selfRedCanvasGroup.alpha);
+
+            StandInGame.TypeInTerminal("hurt 200");
+            Wait(0.3f);
+            Assert.Equal(100, Player.health);
+            Assert.True(Vector3.Distance(Player.transform.position, RespawnPoint) < 0.1f);
+        }
+
+        [Fact]
+        public void ALethalHitDuringAnOldBirdTorchIsRescuedAMomentLater()
+        {
+            RadMechAI bird = Spawn<RadMechAI>("old");
+            Player.transform.position = bird.transform.position + new Vector3(2f, 0f, 0f);
+            bird.inTorchPlayerAnimation = true;
+            bird.inSpecialAnimationWithPlayer = Player;
+            StandInGame.DamageLocalPlayer(150);
+            Assert.Equal(100, Player.health);
+            Assert.True(Vector3.Distance(Player.transform.position, RespawnPoint) > 5f);
+            Wait(0.2f);
+            Assert.True(Vector3.Distance(Player.transform.position, RespawnPoint) < 0.1f);
+            Assert.False(bird.inTorchPlayerAnimation);
+            Assert.Null(bird.inSpecialAnimationWithPlayer);
+        }
     }
 }

@@ -49,5 +49,29 @@ namespace PracticeSandbox.Tests
             Assert.Equal(270f, TimeOfDay.Instance.globalTime);
             Assert.False(TimeOfDay.Instance.weatherEffectsEnabled);
         }
+
+        [Fact]
+        public void BeforeLandingTheTickKeepsNoonWithoutWeatherThenBuildsTheArena()
+        {
+            StandInGame.Host();
+            Wait(1.2f);
+            Assert.Equal(270f, TimeOfDay.Instance.globalTime);
+            Assert.False(TimeOfDay.Instance.weatherEffectsEnabled);
+            Assert.Empty(Objects("Practice Wide Blue Platform"));
+            Wait(1.3f);
+            Assert.Single(Objects("Practice Wide Blue Platform"));
+
+            StandInGame.Land();
+            Wait(3.5f);
+            Assert.All(GameObject.Find("Map").GetComponentsInChildren<Collider>(true), c => Assert.False(c.enabled));
+        }
+
+        [Fact]
+        public void TheLevelsLooseKeyAndApparatusAreClearedAfterTheArenaIsBuilt()
+        {
+            Assert.Contains(Object.FindObjectsOfType<GrabbableObject>(), g => g.itemProperties.itemName == "Apparatus");
+            Wait(5.5f);
+            Assert.DoesNotContain(Object.FindObjectsOfType<GrabbableObject>(), g => g.itemProperties.itemName == "Key" || g.itemProperties.itemName == "Apparatus");
+        }
     }
 }

@@ -109,5 +109,17 @@ namespace PracticeSandbox.Tests
             PressF6();
             Assert.Equal("Practice arena is not ready yet. Use regen.", StandInGame.TypeInTerminal("mas"));
         }
+
+        [Fact]
+        public void AStrayedSapsuckerIsPutBackHomeAfterItsNestIsPlaced()
+        {
+            GiantKiwiAI kiwi = Spawn<GiantKiwiAI>("gia");
+            Wait(0.5f);
+            Vector3 home = kiwi.transform.position;
+            kiwi.transform.position += new Vector3(6f, 0f, 0f);
+            Wait(3f);
+            Assert.True(Vector3.Distance(kiwi.transform.position, home) < 2f);
+            Assert.Contains("[KiwiSpawnDiag][HOME-RESTORE]", LogText);
+        }
     }
 }
