@@ -1,4 +1,4 @@
-// Stand-in for the networking library: a single player who hosts. IsServer and IsHost are true;
+// Stand-in for the networking library: a single player who hosts, so IsServer is true;
 // Spawn marks a NetworkObject spawned and Despawn destroys it.
 using UnityEngine;
 
@@ -8,7 +8,6 @@ namespace Unity.Netcode
     {
         public static NetworkManager Singleton { get; internal set; }
         public bool IsServer => true;
-        public bool IsHost => true;
         void Awake() => Singleton = this;
     }
 
@@ -35,10 +34,6 @@ namespace Unity.Netcode
 
     public class NetworkBehaviour : MonoBehaviour
     {
-        public bool IsServer => true;
-        public bool IsHost => true;
-        public bool IsOwner => true;
-        public NetworkObject NetworkObject => GetComponent<NetworkObject>();
         /// <summary>Called by NetworkObject.Spawn, before it returns.</summary>
         public virtual void OnNetworkSpawn() { }
     }

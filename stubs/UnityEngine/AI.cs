@@ -6,8 +6,8 @@ using System.Linq;
 
 namespace UnityEngine.AI
 {
-    public enum NavMeshBuildSourceShape { Mesh, Terrain, Box, Sphere, Capsule, ModifierBox }
-    public enum NavMeshObstacleShape { Capsule, Box }
+    public enum NavMeshBuildSourceShape { Box = 2 }
+    public enum NavMeshObstacleShape { Box = 1 }
 
     public struct NavMeshBuildSettings
     {

@@ -6,7 +6,7 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
 
     public class AnimatorControllerParameter
     {
@@ -64,7 +64,6 @@ namespace UnityEngine
         public int GetInteger(string name) => Get<int>(name);
         public void SetBool(string name, bool value) => Set(name, value);
         public void SetFloat(string name, float value) => Set(name, value);
-        public void SetInteger(string name, int value) => Set(name, value);
         public void SetTrigger(string name) => Set(name, true);
         public void ResetTrigger(string name) => Set(name, false);
 

@@ -11,7 +11,7 @@ namespace UnityEngine
     {
         const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-        internal static Object Clone(Object original, Transform parent)
+        internal static Object Clone(Object original)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject sourceRoot = original as GameObject ?? (original as Component)?.gameObject;
@@ -29,7 +29,6 @@ namespace UnityEngine
             root.name = sourceRoot.name + "(Clone)";
             foreach (KeyValuePair<Object, Object> pair in map)
                 if (pair.Key is Component && !(pair.Key is Transform)) CopyFields(pair.Key, pair.Value, typeof(Component), map);
-            if (parent != null) root.transform.SetParent(parent, false);
             if (root.activeInHierarchy && !root.isAsset)
                 foreach (Component c in root.GetComponentsInChildren<Component>(false)) Messages.Wake(c);
             return map[original];

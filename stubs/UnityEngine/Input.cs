@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.InputSystem
 {
-    public enum Key { F1 = 94, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12 }
+    public enum Key { F6 = 99 }
 
     public class KeyControl
     {

@@ -5,16 +5,15 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
+    public enum CollisionDetectionMode { Discrete, ContinuousDynamic = 2 }
+    public enum RigidbodyInterpolation { None, Interpolate }
 
     public class Collider : Component
     {
         bool isEnabled = true;
         public bool enabled { get => isEnabled; set => isEnabled = value; }
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         protected virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.one);
 
         /// <summary>World bounds: the local box's corners through the transform.</summary>
@@ -30,7 +29,6 @@ namespace UnityEngine
                 return world;
             }
         }
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
     }
 
     public class BoxCollider : Collider
@@ -58,7 +56,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         protected override Bounds LocalBounds => sharedMesh != null && sharedMesh.vertices.Length > 0 ? sharedMesh.bounds : new Bounds(Vector3.zero, new Vector3(10f, 0f, 10f));
     }
 
@@ -76,7 +73,6 @@ namespace UnityEngine
     public class Collision
     {
         public Collider collider { get; set; }
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
     }
 
     public struct RaycastHit
@@ -85,7 +81,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics
@@ -93,7 +88,6 @@ namespace UnityEngine
         static readonly HashSet<(int, int)> Ignored = new HashSet<(int, int)>();
         static (int, int) Pair(Collider a, Collider b) => a.GetInstanceID() < b.GetInstanceID() ? (a.GetInstanceID(), b.GetInstanceID()) : (b.GetInstanceID(), a.GetInstanceID());
 
-        public static void IgnoreCollision(Collider a, Collider b) => IgnoreCollision(a, b, true);
         public static void IgnoreCollision(Collider a, Collider b, bool ignore)
         {
             if (a == null || b == null) return;
@@ -114,16 +108,6 @@ namespace UnityEngine
                     hits.Add(new RaycastHit { collider = c, distance = t, point = origin + d * t, normal = normal });
             return hits.ToArray();
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
-        {
-            hit = RaycastAll(origin, direction, maxDistance, layerMask, triggers).OrderBy(h => h.distance).FirstOrDefault();
-            return hit.collider != null;
-        }
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction triggers) =>
-            RaycastAll(start, end - start, (end - start).magnitude, layerMask, triggers).Length > 0;
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction triggers) =>
-            Live(layerMask, triggers).Where(c => c.bounds.SqrDistance(position) <= radius * radius).ToArray();
-
         /// <summary>Slab test of a ray against a box; t is the entry distance (0 when inside).</summary>
         static bool RayHitsBox(Vector3 o, Vector3 d, Bounds b, out float t, out Vector3 normal)
         {
@@ -151,7 +135,5 @@ namespace UnityEngine
     {
         static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Player", "Props", "Room", "InteractableObject", "Colliders", "Enemies" };
         public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
-        public static int NameToLayer(string name) => System.Array.IndexOf(Names, name);
-        public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(i => i >= 0).Aggregate(0, (m, i) => m | 1 << i);
     }
 }

@@ -4,15 +4,15 @@ using System.Linq;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume, CustomProvided }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum ShadowCastingMode { Off }
+    public enum ReflectionProbeUsage { Off }
+    public enum LightProbeUsage { Off }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
 }
 
 namespace UnityEngine
 {
-    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
+    public enum MotionVectorGenerationMode { ForceNoMotion = 2 }
 
     public class Shader : Object
     {
@@ -32,7 +32,6 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
-        public Material(Material source) : this(source.shader) { properties = new Dictionary<string, object>(source.properties); }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public bool HasProperty(string name) => true;
         public void SetColor(string name, Color value) => properties[name] = value;
@@ -57,13 +56,11 @@ namespace UnityEngine
             foreach (Vector3 v in verts) b.Encapsulate(v);
             bounds = b;
         }
-        public void RecalculateNormals() { }
     }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -72,7 +69,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get => materials.FirstOrDefault(); set => materials = new[] { value }; }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] sharedMaterials { get => materials; set => materials = value; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; }
         public Rendering.ReflectionProbeUsage reflectionProbeUsage { get; set; }
@@ -94,5 +90,4 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
 }

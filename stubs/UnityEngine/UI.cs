@@ -6,8 +6,8 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum RenderMode { ScreenSpaceOverlay }
+    public enum FontStyle { Bold = 1 }
 
     public static class Screen
     {
@@ -93,15 +93,12 @@ namespace UnityEngine.UI
         public virtual void SetAllDirty() { }
     }
 
-    public class Image : Graphic
-    {
-        public float fillAmount { get; set; } = 1f;
-    }
+    public class Image : Graphic { }
 }
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 513, Center = 514 }
+    public enum TextAlignmentOptions { TopLeft = 257, Left = 513 }
 
     public class TMP_FontAsset : UnityEngine.Object { }
 
