@@ -12,8 +12,8 @@ namespace PracticeSandbox
     internal static partial class PracticeController
     {
         /// <summary>
-        /// Seconds after a session starts before the tick may build the arena itself; the floor
-        /// hook normally builds it first.
+        /// Seconds after a session starts before the tick builds the arena itself when the floor
+        /// hook has not built it yet (the ship may not have landed).
         /// </summary>
         private const float ArenaCreationDelaySeconds = 2f;
 

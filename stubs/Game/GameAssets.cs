@@ -26,7 +26,6 @@ namespace StandIn
                 HudFont = new TMP_FontAsset { name = "HudFont SDF" };
                 Level = ScriptableObject.CreateInstance<SelectableLevel>();
                 Level.name = "PracticeMoonLevel";
-                Level.PlanetName = "Stand-in Moon";
 
                 StoreItems.Add(MakeItem("Shovel", false, 0));
                 StoreItems.Add(MakeItem("Flashlight", false, 0));
@@ -126,7 +125,6 @@ namespace StandIn
             item.itemName = itemName;
             item.isScrap = isScrap;
             item.minValue = value;
-            item.maxValue = value * 2;
             GameObject prefab = new GameObject(item.name + "Item");
             prefab.AddComponent<MeshRenderer>();
             prefab.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.3f, 0.5f);

@@ -27,7 +27,6 @@ public class Item : ScriptableObject
     public string itemName;
     public GameObject spawnPrefab;
     public int minValue;
-    public int maxValue;
     public bool isScrap;
 }
 
@@ -46,7 +45,6 @@ public class SpawnableItemWithRarity
 
 public class SelectableLevel : ScriptableObject
 {
-    public string PlanetName;
     public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableEnemyWithRarity> OutsideEnemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableEnemyWithRarity> DaytimeEnemies = new List<SpawnableEnemyWithRarity>();
