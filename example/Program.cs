@@ -17,7 +17,7 @@ static class Program
             string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0) continue;
             Console.WriteLine("> " + line.Trim());
-            switch (words[0])
+            switch (Whole(words) ? words[0] : "")
             {
                 case "press": StandInGame.PressKey(Enum.Parse<Key>(words[1], true)); break;
                 case "host": StandInGame.Host(); break;
@@ -41,4 +41,16 @@ static class Program
     }
 
     static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
+    // A line with words is the example's action only when its arguments parse; any other line
+    // (such as the plug-in's own `hit`) goes to the terminal or the chat.
+    static bool Whole(string[] words) => words[0] switch
+    {
+        "press" => words.Length == 2 && Enum.TryParse(words[1], true, out Key key) && Enum.IsDefined(key),
+        "wait" or "hit" => words.Length == 2 && int.TryParse(words[1], out _),
+        "walk" => words.Length == 3 && IsNumber(words[1]) && IsNumber(words[2]),
+        _ => true
+    };
+
+    static bool IsNumber(string text) => float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _);
 }
