@@ -114,7 +114,6 @@ public class EnemyAI : NetworkBehaviour
 /// <summary>The trigger through which an enemy touches players.</summary>
 public class EnemyAICollisionDetect : MonoBehaviour
 {
-    public EnemyAI mainScript;
 }
 
 /// <summary>Shared kill animation: the victim dies after half a second unless it is cancelled.</summary>
@@ -505,7 +504,6 @@ public class BushWolfEnemy : EnemyAI
     public Vector3 currentHidingSpot;
     public Vector3 mostHiddenPosition;
     public Vector3 aggressivePosition;
-    public float nestRange;
 
     public override void Update()
     {
@@ -552,7 +550,7 @@ public class BushWolfEnemy : EnemyAI
         inKillAnimation = false;
     }
 
-    public void CalculateNestRange(bool useCurrentHidingSpot) => nestRange = Vector3.Distance(transform.position, useCurrentHidingSpot ? currentHidingSpot : mostHiddenPosition) + 5f;
+    public void CalculateNestRange(bool useCurrentHidingSpot) { }
 }
 
 /// <summary>Circuit bees: their hive is spawned beside them the moment they spawn.</summary>

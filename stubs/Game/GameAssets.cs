@@ -27,17 +27,17 @@ namespace StandIn
                 Level = ScriptableObject.CreateInstance<SelectableLevel>();
                 Level.name = "PracticeMoonLevel";
 
-                StoreItems.Add(MakeItem("Shovel", false, 0));
-                StoreItems.Add(MakeItem("Flashlight", false, 0));
-                StoreItems.Add(MakeItem("Walkie-talkie", false, 0));
+                StoreItems.Add(MakeItem("Shovel", 0));
+                StoreItems.Add(MakeItem("Flashlight", 0));
+                StoreItems.Add(MakeItem("Walkie-talkie", 0));
                 foreach (string scrap in new[] { "Gold bar", "Golden cup", "Plastic fish", "Large axle" })
-                    Level.spawnableScrap.Add(new SpawnableItemWithRarity { spawnableItem = MakeItem(scrap, true, 40), rarity = 10 });
-                MakeItem("Shotgun", true, 60);
-                DungeonLoot.Add(MakeItem("Key", true, 3));
-                DungeonLoot.Add(MakeItem("Apparatus", true, 80));
-                Item hive = MakeItem("Hive", true, 50);
+                    Level.spawnableScrap.Add(new SpawnableItemWithRarity { spawnableItem = MakeItem(scrap, 40) });
+                MakeItem("Shotgun", 60);
+                DungeonLoot.Add(MakeItem("Key", 3));
+                DungeonLoot.Add(MakeItem("Apparatus", 80));
+                Item hive = MakeItem("Hive", 50);
                 hive.name = hive.spawnPrefab.name = "Beehive";
-                Item egg = MakeItem("Egg", true, 20);
+                Item egg = MakeItem("Egg", 20);
 
                 // Inside enemies, then outside ones; the forest giant comes before the sapsucker,
                 // whose name also holds "giant".
@@ -79,7 +79,7 @@ namespace StandIn
 
         /// <summary>
         /// An enemy type and its prefab: the kind's EnemyAI with a NavMeshAgent, an Animator with
-        /// the kind's parameters, a body collider, an attack trigger and a NetworkObject.
+        /// the kind's parameters when it has any, a body collider, an attack trigger and a NetworkObject.
         /// </summary>
         static GameObject MakeEnemy<T>(List<SpawnableEnemyWithRarity> list, string enemyName, Action<Animator> animator) where T : EnemyAI
         {
@@ -98,7 +98,7 @@ namespace StandIn
             trigger.isTrigger = true;
             trigger.center = new Vector3(0f, 1f, 0.8f);
             EnemyAI enemy = prefab.AddComponent<T>();
-            attack.AddComponent<EnemyAICollisionDetect>().mainScript = enemy;
+            attack.AddComponent<EnemyAICollisionDetect>();
             enemy.enemyType = type;
             type.enemyPrefab = prefab;
             if (typeof(T) == typeof(RadMechAI) || typeof(T) == typeof(GiantKiwiAI)) type.nestSpawnPrefab = MakeNest(type);
@@ -118,12 +118,11 @@ namespace StandIn
             return nest;
         }
 
-        static Item MakeItem(string itemName, bool isScrap, int value)
+        static Item MakeItem(string itemName, int value)
         {
             Item item = ScriptableObject.CreateInstance<Item>();
             item.name = itemName.Replace(" ", "").Replace("-", "");
             item.itemName = itemName;
-            item.isScrap = isScrap;
             item.minValue = value;
             GameObject prefab = new GameObject(item.name + "Item");
             prefab.AddComponent<MeshRenderer>();

@@ -27,20 +27,17 @@ public class Item : ScriptableObject
     public string itemName;
     public GameObject spawnPrefab;
     public int minValue;
-    public bool isScrap;
 }
 
 public class SpawnableEnemyWithRarity
 {
     public EnemyType enemyType;
-    public int rarity;
-    public SpawnableEnemyWithRarity(EnemyType enemyType, int rarity) { this.enemyType = enemyType; this.rarity = rarity; }
+    public SpawnableEnemyWithRarity(EnemyType enemyType, int rarity) { this.enemyType = enemyType; }
 }
 
 public class SpawnableItemWithRarity
 {
     public Item spawnableItem;
-    public int rarity;
 }
 
 public class SelectableLevel : ScriptableObject

@@ -115,7 +115,7 @@ namespace UnityEngine.AI
         public bool updatePosition { get; set; } = true;
         public bool updateRotation { get; set; } = true;
         public Vector3 nextPosition { get => transform.position; set => transform.position = value; }
-        public Vector3 destination { get => hasPath ? target : transform.position; set => SetDestination(value); }
+        public Vector3 destination => hasPath ? target : transform.position;
         public bool isOnNavMesh => enabled && owner.activeInHierarchy && NavMesh.SamplePosition(transform.position, out _, OnMeshTolerance, ~0);
 
         public bool Warp(Vector3 newPosition)

@@ -41,7 +41,7 @@ namespace UnityEngine
         public float speed { get; set; } = 1f;
         public bool applyRootMotion { get; set; }
         public Vector3 deltaPosition { get; set; }
-        public Vector3 rootPosition { get => transform.position; set => transform.position = value; }
+        public Vector3 rootPosition => transform.position;
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public int layerCount => 1;
         public AnimatorControllerParameter[] parameters => declared.ToArray();
@@ -87,8 +87,7 @@ namespace UnityEngine
 
     public class ParticleSystem : Component
     {
-        public bool isPlaying { get; private set; } = true;
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => isPlaying = false;
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { }
     }
 
     public class LODGroup : Component

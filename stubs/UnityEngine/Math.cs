@@ -30,11 +30,7 @@ namespace UnityEngine
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
 
-        public float this[int i]
-        {
-            get => i == 0 ? x : i == 1 ? y : i == 2 ? z : throw new IndexOutOfRangeException();
-            set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else throw new IndexOutOfRangeException(); }
-        }
+        public float this[int i] => i == 0 ? x : i == 1 ? y : i == 2 ? z : throw new IndexOutOfRangeException();
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => Mathf.Sqrt(sqrMagnitude);
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
@@ -99,7 +95,6 @@ namespace UnityEngine
         }
         // The engine's order: z, then x, then y.
         public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-        public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
         public static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {
@@ -138,10 +133,10 @@ namespace UnityEngine
         public Vector3 center;
         Vector3 ext;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; ext = size * 0.5f; }
-        public Vector3 extents { get => ext; set => ext = value; }
-        public Vector3 size { get => ext * 2f; set => ext = value * 0.5f; }
-        public Vector3 min { get => center - ext; set => SetMinMax(value, max); }
-        public Vector3 max { get => center + ext; set => SetMinMax(min, value); }
+        public Vector3 extents => ext;
+        public Vector3 size => ext * 2f;
+        public Vector3 min => center - ext;
+        public Vector3 max => center + ext;
         public void SetMinMax(Vector3 min, Vector3 max) { ext = (max - min) * 0.5f; center = min + ext; }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }

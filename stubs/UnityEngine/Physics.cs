@@ -53,12 +53,6 @@ namespace UnityEngine
         protected override Bounds LocalBounds => new Bounds(center, new Vector3(radius * 2f, Mathf.Max(height, radius * 2f), radius * 2f));
     }
 
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        protected override Bounds LocalBounds => sharedMesh != null && sharedMesh.vertices.Length > 0 ? sharedMesh.bounds : new Bounds(Vector3.zero, new Vector3(10f, 0f, 10f));
-    }
-
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
@@ -78,7 +72,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
     }
@@ -104,15 +97,14 @@ namespace UnityEngine
             Vector3 d = direction.normalized;
             List<RaycastHit> hits = new List<RaycastHit>();
             foreach (Collider c in Live(layerMask, triggers))
-                if (RayHitsBox(origin, d, c.bounds, out float t, out Vector3 normal) && t <= maxDistance)
-                    hits.Add(new RaycastHit { collider = c, distance = t, point = origin + d * t, normal = normal });
+                if (RayHitsBox(origin, d, c.bounds, out float t) && t <= maxDistance)
+                    hits.Add(new RaycastHit { collider = c, distance = t, point = origin + d * t });
             return hits.ToArray();
         }
         /// <summary>Slab test of a ray against a box; t is the entry distance (0 when inside).</summary>
-        static bool RayHitsBox(Vector3 o, Vector3 d, Bounds b, out float t, out Vector3 normal)
+        static bool RayHitsBox(Vector3 o, Vector3 d, Bounds b, out float t)
         {
             float near = 0f, far = float.MaxValue;
-            normal = -d;
             for (int i = 0; i < 3; i++)
             {
                 if (Mathf.Abs(d[i]) < 1e-8f)
@@ -122,7 +114,7 @@ namespace UnityEngine
                 }
                 float t1 = (b.min[i] - o[i]) / d[i], t2 = (b.max[i] - o[i]) / d[i];
                 if (t1 > t2) { float s = t1; t1 = t2; t2 = s; }
-                if (t1 > near) { near = t1; normal = Vector3.zero; normal[i] = d[i] > 0f ? -1f : 1f; }
+                near = Mathf.Max(near, t1);
                 far = Mathf.Min(far, t2);
                 if (near > far) { t = 0f; return false; }
             }

@@ -29,9 +29,8 @@ namespace UnityEngine
     {
         readonly Dictionary<string, object> properties = new Dictionary<string, object>();
         readonly HashSet<string> keywords = new HashSet<string>();
-        public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
-        public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
+        public Material(Shader shader) { name = shader != null ? shader.name : ""; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public bool HasProperty(string name) => true;
         public void SetColor(string name, Color value) => properties[name] = value;
