@@ -118,10 +118,7 @@ namespace PracticeSandbox
 
         private static bool ShouldLogEnemyDiagnostic(int id, float interval)
         {
-            float now = Time.realtimeSinceStartup;
-            if (EnemyDiagnosticNextLogTimes.TryGetValue(id, out float nextTime) && now < nextTime) return false;
-            EnemyDiagnosticNextLogTimes[id] = now + interval;
-            return true;
+            return ShouldLogThrottled(EnemyDiagnosticNextLogTimes, id, interval, false);
         }
 
         private static bool ShouldLogThrottled(Dictionary<int, float> nextTimes, int id, float interval, bool force)
