@@ -22,7 +22,7 @@ namespace PracticeSandbox.Tests
         }
 
         [Fact]
-        public void JesfixAndJesresetChangeTheNextJester()
+        public void WithJesfixOffTheJesterStillPopsAndJesresetOffLetsItReset()
         {
             StandInGame.WalkLocalPlayer(46f, 0f);
             Assert.StartsWith("Jester practice state-maintenance assist is OFF.", StandInGame.TypeInTerminal("jesfix off"));

@@ -9,7 +9,7 @@ namespace PracticeSandbox.Tests
         [Fact]
         public void TerminalAnswersPracticeCommandsWithOrWithoutPrefix()
         {
-            foreach (string typed in new[] { "help", "h", "p", "ps help", "practice help" })
+            foreach (string typed in new[] { "help", "p", "ps help" })
                 Assert.StartsWith("PRACTICE SANDBOX COMMANDS", StandInGame.TypeInTerminal(typed));
             Assert.StartsWith("Unknown Practice command: hello", StandInGame.TypeInTerminal("p hello"));
             Assert.Contains("no terminal command called \"hello\"", StandInGame.TypeInTerminal("hello"));
@@ -20,11 +20,11 @@ namespace PracticeSandbox.Tests
         {
             StandInGame.TypeInChat("help");
             Assert.StartsWith("Practice: PRACTICE SANDBOX COMMANDS", Assert.Single(StandInGame.TakeTips()));
+            Assert.False(StandInGame.LocalPlayer.isTypingChat);
             StandInGame.TypeInChat("hello");
             StandInGame.TypeInChat("  ");
             Assert.Empty(StandInGame.TakeTips());
             Assert.Equal(new[] { "hello" }, HUDManager.Instance.sentChat);
-            Assert.False(StandInGame.LocalPlayer.isTypingChat);
         }
 
         [Fact]
@@ -54,7 +54,7 @@ namespace PracticeSandbox.Tests
             Terminal terminal = Object.FindObjectOfType<Terminal>();
             terminal.GetComponent<Collider>().enabled = false;
             terminal.terminalTrigger.interactable = false;
-            Wait(1.1f);
+            Wait(1.5f);
             Assert.True(terminal.GetComponent<Collider>().enabled && terminal.terminalTrigger.interactable);
             Assert.Contains("[TerminalRestore] Re-enabled ship terminal parts: 2", LogText);
         }

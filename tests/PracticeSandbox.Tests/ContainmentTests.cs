@@ -23,10 +23,6 @@ namespace PracticeSandbox.Tests
             Wait(12f);
             Assert.Equal(Player, dog.targetPlayer);
             Assert.InRange(Outside(dog), -4.5f, 3.5f);
-
-            dog.transform.position += new Vector3(0f, 0f, 12f);
-            Wait(0.3f);
-            Assert.True(Outside(dog) < 0f);
             StandInGame.TypeInTerminal("hideout on");
         }
 

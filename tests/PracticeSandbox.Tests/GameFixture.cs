@@ -13,7 +13,7 @@ namespace PracticeSandbox.Tests
 {
     /// <summary>
     /// The engine, the loader and the Harmony patches are global, so the plug-in is loaded once
-    /// and every test of the collection runs in order in this one process.
+    /// and the tests of the collection run one at a time in this one process.
     /// </summary>
     [CollectionDefinition("game")]
     public class GameCollection : ICollectionFixture<PluginFixture> { }
@@ -30,7 +30,10 @@ namespace PracticeSandbox.Tests
         }
     }
 
-    /// <summary>Each test hosts a fresh practice game (arena built) and leaves it at the end.</summary>
+    /// <summary>
+    /// Each test hosts a fresh practice game (arena built) and leaves it at the end. The plug-in's
+    /// switches (god, rescue, crit, hideout, ...) outlive a game, so a test that turns one sets it back.
+    /// </summary>
     [Collection("game")]
     public abstract class GameTest : IDisposable
     {

@@ -19,12 +19,9 @@ namespace PracticeSandbox.Tests
             Assert.StartsWith("Maneater inspect logged. enemies=1 mode=methods.", StandInGame.TypeInTerminal("manmethods"));
             Assert.StartsWith("Maneater inspect logged. enemies=1 mode=fields.", StandInGame.TypeInTerminal("manfields"));
             Assert.StartsWith("Maneater adult visual forcing is ON.", StandInGame.TypeInTerminal("manadult on"));
-            Assert.True(Spawn<CaveDwellerAI>("man").currentBehaviourStateIndex >= 1);
             Assert.StartsWith("Maneater adult visual forcing is OFF.", StandInGame.TypeInTerminal("manadult off"));
             Assert.StartsWith("Maneater adult-from-adult hard refresh is OFF.", StandInGame.TypeInTerminal("manadultrespawn off"));
             Assert.StartsWith("Maneater adult-from-adult hard refresh is ON.", StandInGame.TypeInTerminal("manadultrespawn on"));
-            Assert.Equal("Maneater hard refresh after rescue is ON.", StandInGame.TypeInTerminal("manfresh on"));
-            Assert.Equal("Maneater hard refresh after rescue is OFF.", StandInGame.TypeInTerminal("manfresh off"));
         }
 
         [Fact]

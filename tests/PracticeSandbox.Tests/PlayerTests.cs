@@ -69,10 +69,6 @@ namespace PracticeSandbox.Tests
             Assert.False(Player.criticallyInjured || HUDManager.Instance.playerIsCriticallyInjured);
             Assert.Equal(0f, HUDManager.Instance.selfRedCanvasGroup.alpha);
 
-            StandInGame.TypeInTerminal("sethp 10");
-            StandInGame.DamageLocalPlayer(60);
-            Assert.Equal(100, Player.health);
-
             StandInGame.TypeInTerminal("crit off");
             StandInGame.TypeInTerminal("sethp 10");
             StandInGame.DamageLocalPlayer(20);

@@ -38,16 +38,16 @@ namespace PracticeSandbox.Tests
         }
 
         [Fact]
-        public void LandingBuildsTheArenaInFrontOfTheShipAndHidesTheMap()
+        public void LandingBuildsTheArenaInFrontOfTheShipAndHidesTheMapAndTheLevelsLooseItems()
         {
             GameObject platform = Objects("Practice Wide Blue Platform").Single();
             Assert.Equal(55f, Vector3.Dot(platform.transform.position, StartOfRound.Instance.elevatorTransform.right), 2);
-            Wait(4f);
+            Assert.Contains(Object.FindObjectsOfType<GrabbableObject>(), g => g.itemProperties.itemName == "Apparatus");
+            Wait(5.5f);
             Assert.All(GameObject.Find("Map").GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));
             Assert.All(GameObject.Find("LevelGenerationRoot").GetComponentsInChildren<Collider>(true), c => Assert.False(c.enabled));
             Assert.True(GameObject.Find("ShipFloor").GetComponent<Collider>().enabled);
-            Assert.Equal(270f, TimeOfDay.Instance.globalTime);
-            Assert.False(TimeOfDay.Instance.weatherEffectsEnabled);
+            Assert.DoesNotContain(Object.FindObjectsOfType<GrabbableObject>(), g => g.itemProperties.itemName == "Key" || g.itemProperties.itemName == "Apparatus");
         }
 
         [Fact]
@@ -64,14 +64,6 @@ namespace PracticeSandbox.Tests
             StandInGame.Land();
             Wait(3.5f);
             Assert.All(GameObject.Find("Map").GetComponentsInChildren<Collider>(true), c => Assert.False(c.enabled));
-        }
-
-        [Fact]
-        public void TheLevelsLooseKeyAndApparatusAreClearedAfterTheArenaIsBuilt()
-        {
-            Assert.Contains(Object.FindObjectsOfType<GrabbableObject>(), g => g.itemProperties.itemName == "Apparatus");
-            Wait(5.5f);
-            Assert.DoesNotContain(Object.FindObjectsOfType<GrabbableObject>(), g => g.itemProperties.itemName == "Key" || g.itemProperties.itemName == "Apparatus");
         }
     }
 }

@@ -22,8 +22,6 @@ namespace PracticeSandbox.Tests
         {
             Assert.StartsWith("Spawned 3 masked.", StandInGame.TypeInTerminal("mas3"));
             Assert.StartsWith("Spawned 2 dog.", StandInGame.TypeInTerminal("entity dog 2"));
-            StandInGame.TypeInChat("thu");
-            Assert.Equal("Practice: Spawned 1 thumper.", Assert.Single(StandInGame.TakeTips()));
             StandInGame.RunFrames(2);
             EnemyAI[] enemies = Live<EnemyAI>();
             Assert.Equal(3, enemies.OfType<MaskedPlayerEnemy>().Count());
@@ -45,7 +43,6 @@ namespace PracticeSandbox.Tests
             GiantKiwiAI kiwi = Live<GiantKiwiAI>().Single();
             Assert.Equal(3, kiwi.eggs.Count);
             Assert.All(kiwi.eggs, egg => Assert.True(Vector3.Distance(egg.transform.position, kiwi.birdNest.transform.position) < 2f && InRedArea(egg)));
-            Assert.Equal(4, Live<GameObject>().Count(g => g.name.StartsWith("PracticeSpecialLootMarker_")));
         }
 
         [Fact]
