@@ -794,7 +794,9 @@ namespace PracticeSandbox
                 if (value == null) return;
 
                 // Behaviours are routed through the name check before being hidden and disabled.
-                if (value is Behaviour behaviour)
+                // A canvas group is a behaviour too, but it is faded below: disabled, it would
+                // stop hiding its children.
+                if (value is Behaviour behaviour && !(value is CanvasGroup))
                 {
                     CleanupCriticalBehaviourByName(behaviour, name);
                 }

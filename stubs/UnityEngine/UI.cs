@@ -27,7 +27,7 @@ namespace UnityEngine
         public Camera worldCamera { get; set; }
     }
 
-    public class CanvasGroup : Component
+    public class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
     }

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using GameNetcodeStuff;
 using StandIn;
 using UnityEngine;
@@ -75,6 +76,18 @@ namespace PracticeSandbox.Tests
             Assert.Equal(100, Player.health);
             Assert.False(Player.criticallyInjured);
             StandInGame.TypeInTerminal("crit on");
+        }
+
+        [Fact]
+        public void TheCriticalObjectCleanupFadesTheRedCanvasGroupAndLeavesItEnabled()
+        {
+            // Nothing calls this cleanup yet, so it is reached by name.
+            CanvasGroup red = HUDManager.Instance.selfRedCanvasGroup;
+            red.alpha = 1f;
+            typeof(PracticeController).GetMethod("CleanupCriticalObjectByName", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { HUDManager.Instance, "test" });
+            Assert.Equal(0f, red.alpha);
+            Assert.True(red.enabled);
         }
 
         [Fact]
