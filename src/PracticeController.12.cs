@@ -164,9 +164,8 @@ namespace PracticeSandbox
                 // Final reset deliberately does not snap world position.
                 SetVector3FieldIfExists(enemy, "serverPosition", enemy.transform.position);
                 // Recovery window in realtime seconds. At realtimeSinceStartup 100.0 a manual
-                // reset ends it at 100.15; otherwise PracticeNavMeshHeightTolerance is added as
-                // seconds.
-                ManeaterRecoveryUntilTimes[enemyId] = Time.realtimeSinceStartup + (manual ? 0.15f : PracticeNavMeshHeightTolerance);
+                // reset ends it at 100.15, any other at 100.75.
+                ManeaterRecoveryUntilTimes[enemyId] = Time.realtimeSinceStartup + (manual ? 0.15f : 0.75f);
 
                 EnsureManeaterPostRescueProbe(enemy, player);
                 Plugin.Log.LogWarning($"[ManeaterDiag][DEFER] FINAL reset complete. id={enemyId} cancelRpc={cancelRpcRan} cancelSpecial={cancelSpecialRan} context={context} recoveryUntil={ManeaterRecoveryUntilTimes[enemyId]:F2}");

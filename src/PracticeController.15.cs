@@ -101,7 +101,7 @@ namespace PracticeSandbox
                 {
                     agent.speed = Math.Max(agent.speed, 5f);
                     agent.stoppingDistance = 4f;
-                    agent.acceleration = Math.Max(agent.acceleration, MouthDogDirectLungeDistance);
+                    agent.acceleration = Math.Max(agent.acceleration, 10f);
                     agent.angularSpeed = Math.Max(agent.angularSpeed, 360f);
                 }
 

@@ -321,15 +321,15 @@ internal static partial class PracticeController
 
     /// <summary>
     /// Points form 5 lanes by 3 rows and repeat every 15 indexes. Lane offsets are -2 to 2 steps
-    /// and row offsets are -1 to 1. For example, index 0 gives (-2, -1) steps, index 7 gives (0, 0)
+    /// of 3 units and row offsets are -1 to 1. For example, index 0 gives (-2, -1) steps, index 7 gives (0, 0)
     /// and index 15 gives (-2, -1) again.
     /// </summary>
     private static Vector3 GetEnemyRespawnPoint(int index = 0)
     {
         int lane = index % 5;
         int rowIndex = index / 5;
-        Vector3 laneOffset = EnemyAreaRight * ((lane - 2) * JesterPracticeCrankDelaySeconds);
-        Vector3 rowOffset = EnemyAreaForward * ((rowIndex % 3 - 1) * JesterPracticeCrankDelaySeconds);
+        Vector3 laneOffset = EnemyAreaRight * ((lane - 2) * 3f);
+        Vector3 rowOffset = EnemyAreaForward * ((rowIndex % 3 - 1) * 3f);
 
         Vector3 respawn = EnemyAreaCenter + laneOffset + rowOffset;
         // The point starts 2 units above the platform top so the navmesh snap searches from above

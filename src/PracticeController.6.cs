@@ -484,11 +484,11 @@ namespace PracticeSandbox
             {
                 var structural = structuralSnapshot[i];
                 if (structural == null) continue;
-                // A structural object belongs to at most one group. Unclaimed ones within a radius
-                // equal to JesterPracticeCrankDelaySeconds of the centre are claimed here.
+                // A structural object belongs to at most one group. Unclaimed ones within 3 units
+                // of the centre are claimed here.
                 bool alreadyClaimed = PracticeSpecialSpawnGroups.Any(g => g != null && !ReferenceEquals(g, group) && g.StructuralObjects.Contains(structural));
                 if (alreadyClaimed) continue;
-                if (Vector3.Distance(structural.transform.position, center) <= JesterPracticeCrankDelaySeconds)
+                if (Vector3.Distance(structural.transform.position, center) <= 3f)
                 {
                     group.StructuralObjects.Add(structural);
                     group.RegisteredObjectIds.Add(structural.GetInstanceID());

@@ -13,15 +13,13 @@ namespace PracticeSandbox
     internal static partial class PracticeController
     {
         /// <summary>
-        /// Seconds, and also reused as units: the Jester's default crank wait, the spacing of the
-        /// enemy respawn grid (five lanes must fit the 52-unit zone), the delay of the late world
-        /// cleanup and the kiwi home restore, and the radius within which structural objects are
-        /// claimed by a spawn group.
+        /// Seconds: the Jester's default crank wait, and the delay of the late world cleanup and
+        /// the kiwi home restore.
         /// </summary>
         private const float JesterPracticeCrankDelaySeconds = 3f;
         /// <summary>
         /// Units of height a navmesh hit may lie from the enemy floor (more than the 0.25 sink
-        /// that suspiciousY catches), and also the seconds of a Maneater's recovery window.
+        /// that suspiciousY catches).
         /// </summary>
         private const float PracticeNavMeshHeightTolerance = 0.75f;
         /// <summary>
@@ -30,8 +28,7 @@ namespace PracticeSandbox
         /// </summary>
         private const int CriticalVisualClearHealthThreshold = 20;
         /// <summary>
-        /// Shown by diag as the dog's direct lunge distance and used as the minimum agent
-        /// acceleration of the practice Jester.
+        /// Shown by diag as the dog's direct lunge distance.
         /// </summary>
         private const float MouthDogDirectLungeDistance = 10f;
 
