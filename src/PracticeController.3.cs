@@ -352,6 +352,11 @@ namespace PracticeSandbox
         {
             string path = GetHierarchyPath(obj).ToLowerInvariant();
             string objName = Normalize(obj.name ?? "");
+            // A masked enemy's own name holds "player", so for a leftover masked body (no live
+            // enemy on it) only its parents' path is checked.
+            EnemyAI enemy = obj.GetComponent<EnemyAI>();
+            if (objName.Contains("maskedplayerenemy") && (enemy == null || IsEnemyDead(enemy)))
+                path = GetHierarchyPath(obj.transform.parent != null ? obj.transform.parent.gameObject : null).ToLowerInvariant();
 
             if (path.Contains("hangarship") ||
                 path.Contains("player") ||
