@@ -149,8 +149,8 @@ namespace PracticeSandbox
 
         /// <summary>
         /// A null or whitespace origin matches every origin. Records whose item is gone are removed
-        /// but not counted. Loot still listed by a group, held by a player or held by an enemy is
-        /// left alone.
+        /// with their markers but not counted. Loot still listed by a group, held by a player or
+        /// held by an enemy is left alone.
         /// </summary>
         private static int CleanupOrphanSpecialLoot(string origin, string reason)
         {
@@ -161,6 +161,7 @@ namespace PracticeSandbox
                 PracticeSpecialLootRecord record = kvp.Value;
                 if (record == null || record.Item == null)
                 {
+                    DestroySpecialLootMarker(kvp.Key);
                     PracticeSpecialLootByInstanceId.Remove(kvp.Key);
                     continue;
                 }
