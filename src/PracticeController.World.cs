@@ -193,8 +193,8 @@ namespace PracticeSandbox
         }
 
         /// <summary>
-        /// Removes only instances still reporting valid, but both lists are emptied regardless. A
-        /// removal that throws is still dropped from tracking.
+        /// Removes only instances still reporting valid, but destroys every data object and empties
+        /// both lists regardless. A removal that throws is still dropped from tracking.
         /// </summary>
         private static void ClearPracticeNavMesh()
         {
@@ -214,6 +214,7 @@ namespace PracticeSandbox
             }
 
             PracticeNavMeshInstances.Clear();
+            foreach (NavMeshData data in PracticeNavMeshDataList) UnityEngine.Object.Destroy(data);
             PracticeNavMeshDataList.Clear();
         }
 
@@ -287,14 +288,18 @@ namespace PracticeSandbox
                     return;
                 }
 
-                // The data object is kept beside its instance only when the instance is valid.
-                // Null data or an invalid instance is dropped without a log line.
+                // The data object is kept beside its instance only when the instance is valid,
+                // else destroyed. Null data or an invalid instance is dropped without a log line.
                 NavMeshDataInstance instance = NavMesh.AddNavMeshData(data);
                 if (instance.valid)
                 {
                     PracticeNavMeshDataList.Add(data);
                     PracticeNavMeshInstances.Add(instance);
                     Plugin.Log.LogInfo($"Practice NavMesh added. AgentTypeID: {settings.agentTypeID} agentRadius={settings.agentRadius:F2} agentHeight={settings.agentHeight:F2} agentSlope={settings.agentSlope:F2} agentClimb={settings.agentClimb:F2}");
+                }
+                else
+                {
+                    UnityEngine.Object.Destroy(data);
                 }
             }
             catch (Exception ex)
