@@ -321,8 +321,8 @@ internal static partial class PracticeController
 
     /// <summary>
     /// Points form 5 lanes by 3 rows and repeat every 15 indexes. Lane offsets are -2 to 2 steps
-    /// of 3 units and row offsets are -1 to 1. For example, index 0 gives (-2, -1) steps, index 7 gives (0, 0)
-    /// and index 15 gives (-2, -1) again.
+    /// of 3 units and row offsets are -1 to 1. For example, index 0 gives (-2, -1) steps, index 7
+    /// gives (0, 0) and index 15 gives (-2, -1) again.
     /// </summary>
     private static Vector3 GetEnemyRespawnPoint(int index = 0)
     {
