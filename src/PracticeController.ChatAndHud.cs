@@ -157,7 +157,7 @@ namespace PracticeSandbox
             }
 
             lateWorldCleanupPending = true;
-            lateWorldCleanupDueTime = Time.realtimeSinceStartup + JesterPracticeCrankDelaySeconds;
+            lateWorldCleanupDueTime = Time.realtimeSinceStartup + 3f;
             Plugin.Log.LogInfo("[WorldCleanup] Dungeon post-processing observed; scheduled one delayed cleanup pass.");
 
             if (ArenaCreated || floorPostProcessingArenaAttempted)
@@ -516,9 +516,8 @@ namespace PracticeSandbox
 
             var speed = GetFloatFieldOrPropertyValue(missileInstance, "currentMissileSpeed");
             // The ray grows with speed so a fast missile cannot pass a thin surface between
-            // checks, with a floor of 1. For example, speed 20 with a thickness of 0.5 gives
-            // 10.35, and speed 0 gives 1.
-            var rayDistance = Mathf.Max(1.0f, speed * PlatformThickness + 0.35f);
+            // checks, with a floor of 1. For example, speed 20 gives 12.35, and speed 0 gives 1.
+            var rayDistance = Mathf.Max(1.0f, speed * 0.6f + 0.35f);
             var origin = missile.transform.position;
             var direction = missile.transform.forward.normalized;
 

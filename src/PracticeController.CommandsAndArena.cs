@@ -52,7 +52,7 @@ namespace PracticeSandbox
         /// Holds 26, which is half of the 52-unit enemy activity zone built in
         /// TryCreatePracticeArenaInFrontOfShip; the two values must stay in step.
         /// </summary>
-        internal static float EnemyAreaHalfSize = ManeaterPracticeAttackSpeed;
+        internal static float EnemyAreaHalfSize = 26f;
         private static Vector3 EnemyAreaForward = Vector3.forward;
         private static Vector3 EnemyAreaRight = Vector3.right;
         /// <summary>
@@ -673,7 +673,7 @@ namespace PracticeSandbox
 
             PracticeAreaHalfSize = 60f; // 120x120 platform
             // Must match the 52-unit size passed to CreateEnemyActivityZone.
-            EnemyAreaHalfSize = ManeaterPracticeAttackSpeed;
+            EnemyAreaHalfSize = 26f;
 
             float platformTopY = shipPos.y + PlatformTopOffsetFromShip;
             // 0.3 is half of PlatformThickness. A cube centred here has its top exactly at

@@ -13,8 +13,7 @@ namespace PracticeSandbox
     internal static partial class PracticeController
     {
         /// <summary>
-        /// Seconds: the Jester's default crank wait, and the delay of the late world cleanup and
-        /// the kiwi home restore.
+        /// Seconds: the Jester's default crank wait.
         /// </summary>
         private const float JesterPracticeCrankDelaySeconds = 3f;
         /// <summary>
@@ -24,7 +23,7 @@ namespace PracticeSandbox
         private const float PracticeNavMeshHeightTolerance = 0.75f;
         /// <summary>
         /// HP at or above which critical-injury visuals are cleared (sethp 10 stays below it for
-        /// the critical test); also caps the per-index stagger of spawned items.
+        /// the critical test).
         /// </summary>
         private const int CriticalVisualClearHealthThreshold = 20;
         /// <summary>

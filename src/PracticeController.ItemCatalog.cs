@@ -426,7 +426,7 @@ namespace PracticeSandbox
                 Transform ship = GetShipTransform();
                 // Without a local player, the item goes 1 unit above the ship with the same
                 // per-index stagger.
-                return ship.position + Vector3.up * (1f + Mathf.Min(index, CriticalVisualClearHealthThreshold) * 0.04f);
+                return ship.position + Vector3.up * (1f + Mathf.Min(index, 20) * 0.04f);
             }
 
             Vector3 origin = player.transform.position;
@@ -472,10 +472,10 @@ namespace PracticeSandbox
             // item spawns prevents the items from landing on each other.
             spawnPosition.x = origin.x;
             spawnPosition.z = origin.z;
-            // Only the hit height is kept. The 0.35 lift plus 0.04 per index, capped at
-            // CriticalVisualClearHealthThreshold steps, stacks the items: index 3 sits 0.47 above
-            // the floor. With no usable hit, the base is the player's own position.
-            spawnPosition.y += 0.35f + Mathf.Min(index, CriticalVisualClearHealthThreshold) * 0.04f;
+            // Only the hit height is kept. The 0.35 lift plus 0.04 per index, capped at 20 steps,
+            // stacks the items: index 3 sits 0.47 above the floor. With no usable hit, the base is
+            // the player's own position.
+            spawnPosition.y += 0.35f + Mathf.Min(index, 20) * 0.04f;
 
             return spawnPosition;
         }

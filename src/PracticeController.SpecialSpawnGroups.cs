@@ -134,7 +134,7 @@ namespace PracticeSandbox
 
         /// <summary>
         /// Lays special linked spawns out on a near-square grid centred on the arena floor, spaced
-        /// by PlayerRespawnDistanceFromShip and lifted 2 units. For example, count=5 gives
+        /// 14 units apart and lifted 2 units. For example, count=5 gives
         /// columns=3 and rows=2, so index 4 lands at row 1, column 1: x=0 and z=0.5×spacing. Each
         /// axis offset is clamped to ±21, so large counts or wide spacing stack points on the clamp
         /// edge.
@@ -150,8 +150,8 @@ namespace PracticeSandbox
             int row = index / columns;
             int column = index % columns;
 
-            float x = (column - (columns - 1) * 0.5f) * PlayerRespawnDistanceFromShip;
-            float z = (row - (rows - 1) * 0.5f) * PlayerRespawnDistanceFromShip;
+            float x = (column - (columns - 1) * 0.5f) * 14f;
+            float z = (row - (rows - 1) * 0.5f) * 14f;
             float halfX = 21f;
             float halfZ = 21f;
             x = Mathf.Clamp(x, -halfX, halfX);
@@ -299,7 +299,7 @@ namespace PracticeSandbox
         /// <summary>
         /// Runs only while practice is active and the arena exists, and only for enemies whose
         /// normalized type name contains "giantkiwi". The nest is moved first and the bird is then
-        /// put back home. The due time reuses JesterPracticeCrankDelaySeconds as its delay.
+        /// put back home 3 seconds later.
         /// </summary>
         internal static void ApplyPracticeGiantKiwiNestPositionAfterSpawn(object instance, string context)
         {
@@ -308,7 +308,7 @@ namespace PracticeSandbox
             if (enemy == null || !Normalize(enemy.GetType().Name).Contains("giantkiwi")) return;
 
             int id = enemy.GetInstanceID();
-            PracticeGiantKiwiHomeRestoreDueTimes[id] = Time.realtimeSinceStartup + JesterPracticeCrankDelaySeconds;
+            PracticeGiantKiwiHomeRestoreDueTimes[id] = Time.realtimeSinceStartup + 3f;
             RelocatePracticeGiantKiwiNestAndEggs(enemy, context, forceLog: true);
             RestorePracticeGiantKiwiHomeImmediately(enemy, context);
         }

@@ -22,7 +22,7 @@ namespace PracticeSandbox
         {
             // The enemy deployment field's marker outline is its side walls; there is no top wall.
             float wallThickness = 0.16f;
-            float wallHeight = PlayerRespawnDistanceFromShip;
+            float wallHeight = 14f;
             // The walls stand on the floor top. For example, with center.y 0, thickness 0.5 and
             // height 10, the centre is 0.25 + 5 = 5.25.
             float wallCenterY = center.y + floorThickness * 0.5f + wallHeight * 0.5f;
