@@ -88,7 +88,7 @@ namespace PracticeSandbox
         {
             Item = item;
             // Falls back from the item name to the Unity object name, then to a fixed label.
-            DisplayName = item.itemName ?? (item as UnityEngine.Object)?.name ?? "Unknown item";
+            DisplayName = item.itemName ?? item.name ?? "Unknown item";
             NormalizedName = PracticeController.Normalize(DisplayName);
             Alias = PracticeController.Normalize(@alias);
             IsBuyable = isBuyable;

@@ -119,7 +119,7 @@ namespace PracticeSandbox
 
         private void Awake()
         {
-            if ((UnityEngine.Object)this.enemy == (UnityEngine.Object)null)
+            if (this.enemy == null)
             {
                 this.enemy = GetComponent<EnemyAI>();
             }
@@ -133,7 +133,7 @@ namespace PracticeSandbox
             }
 
             this.nextApplyTime = Time.realtimeSinceStartup + 0.05f;
-            if ((UnityEngine.Object)this.enemy == (UnityEngine.Object)null)
+            if (this.enemy == null)
             {
                 this.enemy = GetComponent<EnemyAI>();
             }
@@ -152,7 +152,7 @@ namespace PracticeSandbox
 
         private void LateUpdate()
         {
-            if ((UnityEngine.Object)this.enemy == (UnityEngine.Object)null)
+            if (this.enemy == null)
             {
                 Destroy(this);
                 return;
@@ -183,7 +183,7 @@ namespace PracticeSandbox
 
         private void Update()
         {
-            if ((UnityEngine.Object)this.enemy == (UnityEngine.Object)null)
+            if (this.enemy == null)
             {
                 Destroy(this);
                 return;
@@ -222,7 +222,7 @@ namespace PracticeSandbox
 
         private void Update()
         {
-            if ((UnityEngine.Object)this.enemy == (UnityEngine.Object)null)
+            if (this.enemy == null)
             {
                 Destroy(this);
                 return;
@@ -251,7 +251,7 @@ namespace PracticeSandbox
 
         internal void Initialize(EnemyAI target)
         {
-            if (this.initialized && (UnityEngine.Object)this.enemy == (UnityEngine.Object)target)
+            if (this.initialized && this.enemy == target)
             {
                 return;
             }
@@ -260,12 +260,12 @@ namespace PracticeSandbox
             this.startedAt = Time.realtimeSinceStartup;
             this.spawnRecovered = false;
             this.initialized = true;
-            Plugin.Log.LogInfo("[DogFix] animator recovery attached id=" + ((UnityEngine.Object)this.enemy != (UnityEngine.Object)null ? this.enemy.GetInstanceID().ToString() : "null"));
+            Plugin.Log.LogInfo("[DogFix] animator recovery attached id=" + (this.enemy != null ? this.enemy.GetInstanceID().ToString() : "null"));
         }
 
         private void Update()
         {
-            if ((UnityEngine.Object)this.enemy == (UnityEngine.Object)null)
+            if (this.enemy == null)
             {
                 Destroy(this);
                 return;
@@ -291,19 +291,19 @@ namespace PracticeSandbox
 
         internal void Initialize(EnemyAI target)
         {
-            if (this.initialized && (UnityEngine.Object)this.enemy == (UnityEngine.Object)target)
+            if (this.initialized && this.enemy == target)
             {
                 return;
             }
 
             this.enemy = target;
             this.initialized = true;
-            Plugin.Log.LogInfo("[ForestGiantFix] assist attached id=" + ((UnityEngine.Object)this.enemy != (UnityEngine.Object)null ? this.enemy.GetInstanceID().ToString() : "null"));
+            Plugin.Log.LogInfo("[ForestGiantFix] assist attached id=" + (this.enemy != null ? this.enemy.GetInstanceID().ToString() : "null"));
         }
 
         private void Update()
         {
-            if ((UnityEngine.Object)this.enemy == (UnityEngine.Object)null)
+            if (this.enemy == null)
             {
                 Destroy(this);
                 return;
@@ -327,25 +327,25 @@ namespace PracticeSandbox
 
         internal void Initialize(EnemyAI target)
         {
-            if (this.initialized && (UnityEngine.Object)this.enemy == (UnityEngine.Object)target)
+            if (this.initialized && this.enemy == target)
             {
                 return;
             }
 
             this.enemy = target;
-            this.networkObject = (UnityEngine.Object)target != (UnityEngine.Object)null ? target.GetComponent<NetworkObject>() : null;
+            this.networkObject = target != null ? target.GetComponent<NetworkObject>() : null;
             this.startedAt = Time.realtimeSinceStartup;
             this.activationAttempt = 0;
-            this.storedId = (UnityEngine.Object)target != (UnityEngine.Object)null ? target.GetInstanceID() : 0;
+            this.storedId = target != null ? target.GetInstanceID() : 0;
             // Cache the printable name at attach time. Unity's fake null means the native NetworkBehaviour may already be gone.
-            this.storedName = (UnityEngine.Object)target != (UnityEngine.Object)null ? target.name : "null";
+            this.storedName = target != null ? target.name : "null";
             this.initialized = true;
             this.WriteLifecycle("attached");
         }
 
         private void Update()
         {
-            if ((UnityEngine.Object)this.enemy == (UnityEngine.Object)null)
+            if (this.enemy == null)
             {
                 this.WriteLifecycle("enemy became Unity-null during Update");
                 Destroy(this);
@@ -396,16 +396,16 @@ namespace PracticeSandbox
 
             try
             {
-                bool netSpawned = (UnityEngine.Object)this.networkObject != (UnityEngine.Object)null && this.networkObject.IsSpawned;
-                ulong netId = (UnityEngine.Object)this.networkObject != (UnityEngine.Object)null ? this.networkObject.NetworkObjectId : 0;
+                bool netSpawned = this.networkObject != null && this.networkObject.IsSpawned;
+                ulong netId = this.networkObject != null ? this.networkObject.NetworkObjectId : 0;
                 string detail = string.Format("phase={0} id={1} name={2} enemyNull={3} goActiveSelf={4} goActiveHierarchy={5} networkObject={6} netSpawned={7} netId={8} age={9:F2} nest=[{10}]",
                     phase,
                     this.storedId,
                     this.storedName,
-                    (UnityEngine.Object)this.enemy == (UnityEngine.Object)null,
-                    (UnityEngine.Object)this.enemy != (UnityEngine.Object)null ? this.enemy.gameObject.activeSelf.ToString() : "n/a",
-                    (UnityEngine.Object)this.enemy != (UnityEngine.Object)null ? this.enemy.gameObject.activeInHierarchy.ToString() : "n/a",
-                    (UnityEngine.Object)this.networkObject != (UnityEngine.Object)null,
+                    this.enemy == null,
+                    this.enemy != null ? this.enemy.gameObject.activeSelf.ToString() : "n/a",
+                    this.enemy != null ? this.enemy.gameObject.activeInHierarchy.ToString() : "n/a",
+                    this.networkObject != null,
                     netSpawned,
                     netId,
                     Time.realtimeSinceStartup - this.startedAt,
@@ -439,7 +439,7 @@ namespace PracticeSandbox
             {
                 return;
             }
-            if ((UnityEngine.Object)this.enemy == (UnityEngine.Object)null)
+            if (this.enemy == null)
             {
                 Destroy(this);
                 return;
@@ -466,7 +466,7 @@ namespace PracticeSandbox
 
         internal void Initialize(EnemyAI target)
         {
-            if (this.initialized && (UnityEngine.Object)this.enemy == (UnityEngine.Object)target)
+            if (this.initialized && this.enemy == target)
             {
                 return;
             }
@@ -482,7 +482,7 @@ namespace PracticeSandbox
 
         private void Update()
         {
-            if ((UnityEngine.Object)this.enemy == (UnityEngine.Object)null)
+            if (this.enemy == null)
             {
                 Destroy(this);
                 return;
@@ -536,7 +536,7 @@ namespace PracticeSandbox
             {
                 foreach (Animator animator in this.enemy.GetComponentsInChildren<Animator>(true))
                 {
-                    if ((UnityEngine.Object)animator == (UnityEngine.Object)null)
+                    if (animator == null)
                     {
                         continue;
                     }
