@@ -613,17 +613,17 @@ namespace PracticeSandbox
         private static bool IsTulipEnemy(EnemyAI enemy)
         {
             if (enemy == null) return false;
-            string all = Normalize((enemy.enemyType?.enemyName ?? "") + " " + enemy.name);
+            string key = Normalize((enemy.enemyType?.enemyName ?? "") + " " + enemy.name);
             // Both the type's enemy name and the object name are matched as substrings, after
             // Normalize.
-            return all.Contains("tulip") || all.Contains("snake");
+            return key.Contains("tulip") || key.Contains("snake");
         }
 
         private static bool IsManeaterLike(EnemyAI enemy)
         {
             if (enemy == null) return false;
-            string all = Normalize((enemy.enemyType?.enemyName ?? "") + " " + enemy.name);
-            return all.Contains("maneater") || all.Contains("cavedweller");
+            string key = Normalize((enemy.enemyType?.enemyName ?? "") + " " + enemy.name);
+            return key.Contains("maneater") || key.Contains("cavedweller");
         }
 
         private static string DescribeManeaterState(EnemyAI enemy)
@@ -640,8 +640,8 @@ namespace PracticeSandbox
                 foreach (Component c in enemy.GetComponentsInChildren<Component>(true))
                 {
                     if (c == null) continue;
-                    string all = Normalize(c.GetType().Name + " " + c.name);
-                    if (!(all.Contains("maneater") || all.Contains("cave") || all.Contains("dweller") || all.Contains("grabbable") || all.Contains("enemyai"))) continue;
+                    string key = Normalize(c.GetType().Name + " " + c.name);
+                    if (!(key.Contains("maneater") || key.Contains("cave") || key.Contains("dweller") || key.Contains("grabbable") || key.Contains("enemyai"))) continue;
                     sb.AppendLine($"  component {c.GetType().Name}/{c.name}: " + DescribeInterestingFields(c, ManeaterDiagnosticKeywords, 16));
                     componentCount++;
                     // At most 8 matching components are dumped, to keep the log entry bounded.

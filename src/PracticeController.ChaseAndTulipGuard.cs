@@ -50,9 +50,9 @@ namespace PracticeSandbox
             // Missing fields read as 0 or false, so an enemy lacking them counts as state 0 and
             // not leaping, screaming or killing.
             int state = GetIntFieldOrPropertyValue(enemy, "currentBehaviourStateIndex");
-            bool leaping = GetFieldOrPropertyValue(enemy, "leaping") is bool lpb ? lpb : false;
-            bool screaming = GetFieldOrPropertyValue(enemy, "screaming") is bool scb ? scb : false;
-            bool inKillAnimation = GetFieldOrPropertyValue(enemy, "inKillAnimation") is bool ikb ? ikb : false;
+            bool leaping = GetFieldOrPropertyValue(enemy, "leaping") is bool leapingValue ? leapingValue : false;
+            bool screaming = GetFieldOrPropertyValue(enemy, "screaming") is bool screamingValue ? screamingValue : false;
+            bool inKillAnimation = GetFieldOrPropertyValue(enemy, "inKillAnimation") is bool inKillAnimationValue ? inKillAnimationValue : false;
 
             // Forced adults chase at 18 and switch to the attack speed from state 3 on; everything
             // else gets 8.
@@ -159,9 +159,9 @@ namespace PracticeSandbox
             // Projects the player onto arena axes and clamps 4 units inside each wall, so the
             // chase point stays in the arena even when the player is outside. Example: with a half
             // size of 56, the range is [-52, 52], and px = 70 becomes 52.
-            Vector3 localPlayer = targetPosition - EnemyAreaCenter;
-            float px = Vector3.Dot(localPlayer, EnemyAreaRight);
-            float pz = Vector3.Dot(localPlayer, EnemyAreaForward);
+            Vector3 offsetFromCenter = targetPosition - EnemyAreaCenter;
+            float px = Vector3.Dot(offsetFromCenter, EnemyAreaRight);
+            float pz = Vector3.Dot(offsetFromCenter, EnemyAreaForward);
             float playerEdgeMargin = 4f;
             px = Mathf.Clamp(px, -EnemyAreaHalfSize + playerEdgeMargin, EnemyAreaHalfSize - playerEdgeMargin);
             pz = Mathf.Clamp(pz, -EnemyAreaHalfSize + playerEdgeMargin, EnemyAreaHalfSize - playerEdgeMargin);
@@ -629,10 +629,10 @@ namespace PracticeSandbox
 
             int id = enemy.GetInstanceID();
             int state = GetIntFieldOrPropertyValue(enemy, "currentBehaviourStateIndex");
-            bool poppedAnimator = IsAnimatorBoolTrue(enemy, "poppedOut");
+            bool animatorPopped = IsAnimatorBoolTrue(enemy, "poppedOut");
             // Any one sign counts as popped: a tracked id, state 2 or above, or the animator's
             // poppedOut.
-            bool hasPopped = JesterPracticePoppedIds.Contains(id) || state >= 2 || poppedAnimator;
+            bool hasPopped = JesterPracticePoppedIds.Contains(id) || state >= 2 || animatorPopped;
 
             if (!hasPopped)
             {
@@ -641,7 +641,7 @@ namespace PracticeSandbox
             }
 
             PlayerControllerB localPlayer = GameNetworkManager.Instance?.localPlayerController;
-            Plugin.Log.LogWarning($"[JesterDiag][RECOVER] Blocking post-pop SetJesterInitialValues. id={id} state={state} animatorPopped={poppedAnimator} trackedPopped={JesterPracticePoppedIds.Contains(id)}");
+            Plugin.Log.LogWarning($"[JesterDiag][RECOVER] Blocking post-pop SetJesterInitialValues. id={id} state={state} animatorPopped={animatorPopped} trackedPopped={JesterPracticePoppedIds.Contains(id)}");
             LogJesterSequenceDiagnostic(enemy, "post-pop SetJesterInitialValues prefix BEFORE recovery", true);
             // Recovery runs before returning false, so the blocked reset is replaced by a restore
             // of the popped state.

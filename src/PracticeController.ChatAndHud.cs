@@ -191,14 +191,14 @@ namespace PracticeSandbox
             }
 
             // Null means the text is not a practice command; the text is left untouched.
-            var handled = HandleCompactPracticeCommand(raw, true);
-            if (handled == null)
+            var result = HandleCompactPracticeCommand(raw, true);
+            if (result == null)
             {
                 return false;
             }
 
             practiceChatHandledThisSubmit = true;
-            practicePendingChatResult = handled;
+            practicePendingChatResult = result;
             practicePendingChatRaw = raw;
             practiceChatSequence++;
             // Only the text is cleared here. Focus and typing flags are reset later in
@@ -219,13 +219,12 @@ namespace PracticeSandbox
                 return;
             }
 
-            var handled = practicePendingChatResult;
-            var raw = practicePendingChatRaw;
+            var result = practicePendingChatResult;
             int sequence = practiceChatSequence;
             try
             {
                 FinishChatTypingStateOnce(hud);
-                var shownTip = ShowHudTip("Practice", ShortenForHud(handled));
+                ShowHudTip("Practice", ShortenForHud(result));
             }
             catch (Exception ex)
             {
@@ -557,10 +556,10 @@ namespace PracticeSandbox
                     // check.
                     SetFieldOrPropertyValue(missileInstance, "hitWall", true);
                     start.Invoke(owner, new object[] { point, direction, false });
-                    string finalResponders = string.Format(
+                    string impactSummary = string.Format(
                         "Practice surface impact missileId={0} ownerId={1} surface={2} layer={3} point={4} distance={5:F3} rayDistance={6:F3}",
                         missile.GetInstanceID(), owner.GetInstanceID(), collider.gameObject.name, collider.gameObject.layer, hit.point, hit.distance, rayDistance);
-                    Plugin.Log.LogWarning("[OldBirdMissile][IMPACT] " + finalResponders);
+                    Plugin.Log.LogWarning("[OldBirdMissile][IMPACT] " + impactSummary);
                     UnityEngine.Object.Destroy(missile.gameObject);
                     return true;
                 }

@@ -148,18 +148,18 @@ internal static partial class PracticeController
             // The container is read again after generation and falls back to the earlier one if it
             // is now missing.
             Transform moldContainer = GetFieldOrPropertyValue(moldManager, "moldContainer") as Transform ?? moldContainerBefore;
-            IEnumerable<GameObject> manager = EnumerateGameObjects(GetFieldOrPropertyValue(moldManager, "generatedMold"));
-            foreach (GameObject go in manager)
+            IEnumerable<GameObject> generatedMold = EnumerateGameObjects(GetFieldOrPropertyValue(moldManager, "generatedMold"));
+            foreach (GameObject go in generatedMold)
                 if (go != null && !existingMold.Contains(go.GetInstanceID())) spawned.Add(go);
             if (moldContainer != null)
             {
                 for (int i = 0; i < moldContainer.childCount; i++)
                 {
-                    GameObject? packed = moldContainer.GetChild(i)?.gameObject;
+                    GameObject? child = moldContainer.GetChild(i)?.gameObject;
                     // Children already taken from generatedMold are skipped, so a piece listed in
                     // both places is returned once.
-                    if (packed != null && !existingContainer.Contains(packed.GetInstanceID()) && !spawned.Contains(packed))
-                        spawned.Add(packed);
+                    if (child != null && !existingContainer.Contains(child.GetInstanceID()) && !spawned.Contains(child))
+                        spawned.Add(child);
                 }
             }
             if (spawned.Count > 0)

@@ -147,8 +147,8 @@ namespace PracticeSandbox
                         // MethodInfo.Invoke wraps exceptions thrown inside the target in
                         // TargetInvocationException. Unwrapping puts the enemy method's own error
                         // in the log.
-                        Exception target = ex is TargetInvocationException tie && tie.InnerException != null ? tie.InnerException : ex;
-                        Plugin.Log.LogWarning($"[{tag}] Flexible invoke candidate failed: {DescribeMethodSignature(method)} id={enemy.GetInstanceID()} context={context} error={target.GetType().Name}: {target.Message}");
+                        Exception inner = ex is TargetInvocationException tie && tie.InnerException != null ? tie.InnerException : ex;
+                        Plugin.Log.LogWarning($"[{tag}] Flexible invoke candidate failed: {DescribeMethodSignature(method)} id={enemy.GetInstanceID()} context={context} error={inner.GetType().Name}: {inner.Message}");
                     }
                 }
             }
@@ -181,8 +181,8 @@ namespace PracticeSandbox
             }
             catch (Exception ex)
             {
-                Exception target = ex is TargetInvocationException tie && tie.InnerException != null ? tie.InnerException : ex;
-                Plugin.Log.LogWarning($"[{tag}] Invoke {methodName} failed. id={enemy.GetInstanceID()} context={context} error={target.GetType().Name}: {target.Message}\n{target.StackTrace}");
+                Exception inner = ex is TargetInvocationException tie && tie.InnerException != null ? tie.InnerException : ex;
+                Plugin.Log.LogWarning($"[{tag}] Invoke {methodName} failed. id={enemy.GetInstanceID()} context={context} error={inner.GetType().Name}: {inner.Message}\n{inner.StackTrace}");
                 return false;
             }
         }

@@ -569,8 +569,8 @@ namespace PracticeSandbox
 
                 // Centre source, in order of preference: the manager's mostHiddenPosition, then
                 // the first batched position, then the area centre.
-                object finalCenter = GetFieldOrPropertyValue(manager, "mostHiddenPosition");
-                if (finalCenter is Vector3 v)
+                object mostHiddenPosition = GetFieldOrPropertyValue(manager, "mostHiddenPosition");
+                if (mostHiddenPosition is Vector3 v)
                 {
                     center = v;
                 }

@@ -240,18 +240,18 @@ namespace PracticeSandbox
                 // With ManeaterForceAdultVisualEnabled on, IsManeaterLikelyAdult is true for every
                 // Maneater. In that case this is true whenever
                 // ManeaterAdultRespawnFromAdultEnabled is set.
-                bool wasAdult = ManeaterAdultRespawnFromAdultEnabled && IsManeaterLikelyAdult(enemy);
-                refreshed.Add((pos, rotY, wasAdult));
-                Plugin.Log.LogInfo($"[ManeaterDiag] Hard refresh despawning old Maneater. context={context} id={enemy.GetInstanceID()} pos={FormatVector3(pos)} rotY={rotY:F1} adultRefresh={wasAdult}");
+                bool adultRefresh = ManeaterAdultRespawnFromAdultEnabled && IsManeaterLikelyAdult(enemy);
+                refreshed.Add((pos, rotY, adultRefresh));
+                Plugin.Log.LogInfo($"[ManeaterDiag] Hard refresh despawning old Maneater. context={context} id={enemy.GetInstanceID()} pos={FormatVector3(pos)} rotY={rotY:F1} adultRefresh={adultRefresh}");
                 DespawnEnemy(enemy);
                 SpawnedEnemies.Remove(enemy);
             }
 
             int count = 0;
-            foreach ((Vector3 pos, float rotY, bool wasAdult) in refreshed)
+            foreach ((Vector3 pos, float rotY, bool adultRefresh) in refreshed)
             {
                 // Adult-origin entries come back as adults.
-                SpawnEnemyInternal(maneater, pos, moveToInitialRespawn: false, yRotation: rotY, context: "ManeaterHardRefresh " + context, forceManeaterAdultForThisSpawn: wasAdult);
+                SpawnEnemyInternal(maneater, pos, moveToInitialRespawn: false, yRotation: rotY, context: "ManeaterHardRefresh " + context, forceManeaterAdultForThisSpawn: adultRefresh);
                 count++;
             }
 

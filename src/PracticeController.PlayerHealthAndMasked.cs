@@ -320,8 +320,8 @@ namespace PracticeSandbox
             // The masked reset is scheduled before the heal and rescue, and the kill is reported
             // as blocked whether or not the rescue moves the player.
             if (!ShouldBlockPlayerDamage(player)) return false;
-            int scheduled = ScheduleMaskedKillReset(player, "invincible block " + source);
-            bool rescued = TryRescueInvinciblePlayerFromAbyss(player);
+            ScheduleMaskedKillReset(player, "invincible block " + source);
+            TryRescueInvinciblePlayerFromAbyss(player);
             MaintainLocalPlayerInvincibleFastIfEnabled();
             return true;
         }
@@ -402,8 +402,8 @@ namespace PracticeSandbox
                 MaskedCollisionSuppressUntil[id] = Time.realtimeSinceStartup + 0.6f; // collision safety after finish
                 MaskedResetDueTimes[id] = Time.realtimeSinceStartup + 2.0f; // emergency fallback only if postfix never fires
                 scheduled++;
-                string rearmable = string.Format("pending id={0} waitingFor=FinishKillAnimation collisionSuppress=0.60s fallback=2.00s reason={1}", id, reason);
-                Plugin.Log.LogWarning("[MaskedDiag][RESET] " + rearmable);
+                string message = string.Format("pending id={0} waitingFor=FinishKillAnimation collisionSuppress=0.60s fallback=2.00s reason={1}", id, reason);
+                Plugin.Log.LogWarning("[MaskedDiag][RESET] " + message);
             }
             return scheduled;
         }
@@ -430,8 +430,8 @@ namespace PracticeSandbox
                 // includes inactive objects.
                 EnemyAI enemy = UnityEngine.Object.FindObjectsOfType<EnemyAI>(true).FirstOrDefault(e => e != null && e.GetInstanceID() == id);
                 if (enemy == null || !IsMaskedLike(enemy) || IsEnemyDead(enemy)) continue;
-                string resetResult = string.Format("FinishKillAnimation postfix was not observed; emergency fallback id={0} reason={1}", id, reason);
-                Plugin.Log.LogWarning("[MaskedDiag][RESET] " + resetResult);
+                string message = string.Format("FinishKillAnimation postfix was not observed; emergency fallback id={0} reason={1}", id, reason);
+                Plugin.Log.LogWarning("[MaskedDiag][RESET] " + message);
                 FinalizeMaskedPostFinishRearmSafe(enemy, GameNetworkManager.Instance?.localPlayerController, reason + " -> 2s fallback");
             }
         }
@@ -545,10 +545,10 @@ namespace PracticeSandbox
             catch (Exception exception) { actions.Add("exception:" + exception.GetType().Name + ":" + exception.Message); }
             string after = DescribeMaskedRelevantFields(enemy);
             float until;
-            // With no recorded suppression window, remaining is 0 and the logged time is clamped
-            // to zero.
-            float remaining = MaskedCollisionSuppressUntil.TryGetValue(id, out until) ? until : 0f;
-            string line = string.Format("safe-next-frame-rearm id={0} reason={1} before=[{2}] after=[{3}] suppressRemaining={4:F3}s actions={5}", id, reason, before, after, Math.Max(0f, remaining - Time.realtimeSinceStartup), string.Join(",", actions.ToArray()));
+            // With no recorded suppression window, suppressUntil is 0 and the logged time is
+            // clamped to zero.
+            float suppressUntil = MaskedCollisionSuppressUntil.TryGetValue(id, out until) ? until : 0f;
+            string line = string.Format("safe-next-frame-rearm id={0} reason={1} before=[{2}] after=[{3}] suppressRemaining={4:F3}s actions={5}", id, reason, before, after, Math.Max(0f, suppressUntil - Time.realtimeSinceStartup), string.Join(",", actions.ToArray()));
             Plugin.Log.LogWarning("[MaskedDiag][REARM-SAFE] " + line);
         }
 

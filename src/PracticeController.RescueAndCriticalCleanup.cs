@@ -267,19 +267,19 @@ namespace PracticeSandbox
                     TryInvokeEnemyMethodFlexible(enemy, "CancelReelingPlayerIn", true, "Fox", "post-rescue final cancel reel");
                     TryInvokeEnemyMethodFlexible(enemy, "CancelKillAnimation", true, "Fox", "post-rescue final cancel kill");
 
-                    bool dragging2 = GetBoolFieldOrPropertyValue(enemy, "dragging");
-                    bool inKill2 = GetBoolFieldOrPropertyValue(enemy, "inKillAnimation");
-                    object tongue2 = GetFieldOrPropertyValue(enemy, "tongueTarget");
-                    object draggingPlayer2 = GetFieldOrPropertyValue(enemy, "draggingPlayer");
-                    bool clean2 = !dragging2 && !inKill2 && tongue2 == null && draggingPlayer2 == null;
-                    if (clean2 && GetIntFieldOrPropertyValue(enemy, "currentBehaviourStateIndex") == 2)
+                    bool finalDragging = GetBoolFieldOrPropertyValue(enemy, "dragging");
+                    bool finalInKill = GetBoolFieldOrPropertyValue(enemy, "inKillAnimation");
+                    object finalTongue = GetFieldOrPropertyValue(enemy, "tongueTarget");
+                    object finalDraggingPlayer = GetFieldOrPropertyValue(enemy, "draggingPlayer");
+                    bool finalClean = !finalDragging && !finalInKill && finalTongue == null && finalDraggingPlayer == null;
+                    if (finalClean && GetIntFieldOrPropertyValue(enemy, "currentBehaviourStateIndex") == 2)
                     {
                         SwitchEnemyBehaviourState(enemy, 0, "Fox post-rescue final ownership release");
                     }
 
                     BushWolfPostRescueResetDueTimes.Remove(id);
                     BushWolfPostRescueResetAttempts.Remove(id);
-                    if (!clean2) Plugin.Log.LogWarning($"[Fox] Rescue cleanup did not fully release ownership for enemy id={id}.");
+                    if (!finalClean) Plugin.Log.LogWarning($"[Fox] Rescue cleanup did not fully release ownership for enemy id={id}.");
                 }
             }
         }
@@ -818,14 +818,14 @@ namespace PracticeSandbox
             }
         }
 
-        private static void CleanupCriticalBehaviourByName(Behaviour behaviour, string context)
+        private static void CleanupCriticalBehaviourByName(Behaviour behaviour, string memberName)
         {
             try
             {
                 if (behaviour == null) return;
                 // The member name, object name and type name are joined so that a match in any one
                 // of them qualifies the behaviour.
-                string text = context + " " + behaviour.name + " " + behaviour.GetType().Name;
+                string text = memberName + " " + behaviour.name + " " + behaviour.GetType().Name;
                 if (!IsCriticalVisualName(text)) return;
                 TryMakeGraphicLikeObjectInvisible(behaviour);
                 behaviour.enabled = false;

@@ -20,27 +20,27 @@ internal static partial class PracticeController
     {
         // An empty or unrecognized argument changes nothing and only reports the current value.
         // Every on/off command below follows the same rule.
-        string a = Normalize(argument);
-        if (a == "on" || a == "true" || a == "1") EnemyLeashEnabled = true;
-        else if (a == "off" || a == "false" || a == "0") EnemyLeashEnabled = false;
+        string normalized = Normalize(argument);
+        if (normalized == "on" || normalized == "true" || normalized == "1") EnemyLeashEnabled = true;
+        else if (normalized == "off" || normalized == "false" || normalized == "0") EnemyLeashEnabled = false;
         Plugin.Log.LogInfo($"[AllDiag] Enemy leash set/status: {EnemyLeashEnabled}");
         return "Enemy leash is " + (EnemyLeashEnabled ? "ON" : "OFF") + ". OFF means boundary issues are logged but not auto-warped.";
     }
 
     private static string SetAutoRescueCommand(string argument)
     {
-        string a = Normalize(argument);
-        if (a == "on" || a == "true" || a == "1") AutoRescueEnabled = true;
-        else if (a == "off" || a == "false" || a == "0") AutoRescueEnabled = false;
+        string normalized = Normalize(argument);
+        if (normalized == "on" || normalized == "true" || normalized == "1") AutoRescueEnabled = true;
+        else if (normalized == "off" || normalized == "false" || normalized == "0") AutoRescueEnabled = false;
         Plugin.Log.LogInfo($"[InvDiag] AutoRescue set/status: {AutoRescueEnabled}");
         return "Practice auto-rescue is " + (AutoRescueEnabled ? "ON" : "OFF") + ". Lethal damage/kill is intercepted before vanilla death when ON; small first lethal hits enter vanilla HP5 critical state when crit is ON.";
     }
 
     private static string SetCriticalInjuryCommand(string argument)
     {
-        string a = Normalize(argument);
-        if (a == "on" || a == "true" || a == "1") PracticeCriticalInjuryEnabled = true;
-        else if (a == "off" || a == "false" || a == "0") PracticeCriticalInjuryEnabled = false;
+        string normalized = Normalize(argument);
+        if (normalized == "on" || normalized == "true" || normalized == "1") PracticeCriticalInjuryEnabled = true;
+        else if (normalized == "off" || normalized == "false" || normalized == "0") PracticeCriticalInjuryEnabled = false;
         Plugin.Log.LogInfo($"[InvDiag][Critical] Practice critical-injury passthrough set/status: {PracticeCriticalInjuryEnabled}");
         return "Practice critical-injury passthrough is " + (PracticeCriticalInjuryEnabled ? "ON" : "OFF") + ". Default is ON to preserve vanilla critical injury; if the red/bleeding overlay sticks, use critfix or set crit off temporarily.";
     }
@@ -86,9 +86,9 @@ internal static partial class PracticeController
 
     private static string SetCriticalVisualHealthGateCommand(string argument)
     {
-        string a = Normalize(argument);
-        if (a == "on" || a == "true" || a == "1") CriticalVisualHealthGateEnabled = true;
-        else if (a == "off" || a == "false" || a == "0") CriticalVisualHealthGateEnabled = false;
+        string normalized = Normalize(argument);
+        if (normalized == "on" || normalized == "true" || normalized == "1") CriticalVisualHealthGateEnabled = true;
+        else if (normalized == "off" || normalized == "false" || normalized == "0") CriticalVisualHealthGateEnabled = false;
         Plugin.Log.LogInfo($"[InvDiag][Critical] Health-gated critical visual cleanup set/status: {CriticalVisualHealthGateEnabled} threshold={CriticalVisualClearHealthThreshold}");
         return $"Critical visual health gate is {(CriticalVisualHealthGateEnabled ? "ON" : "OFF")}. When ON, cleanup runs once when recovering across HP {CriticalVisualClearHealthThreshold} or when a stale critical flag is detected; it does not continuously rewrite HUD health.";
     }
@@ -123,48 +123,48 @@ internal static partial class PracticeController
 
     private static string SetManeaterHardRefreshCommand(string argument)
     {
-        string a = Normalize(argument);
-        if (a == "on" || a == "true" || a == "1") ManeaterHardRefreshEnabled = true;
-        else if (a == "off" || a == "false" || a == "0") ManeaterHardRefreshEnabled = false;
+        string normalized = Normalize(argument);
+        if (normalized == "on" || normalized == "true" || normalized == "1") ManeaterHardRefreshEnabled = true;
+        else if (normalized == "off" || normalized == "false" || normalized == "0") ManeaterHardRefreshEnabled = false;
         Plugin.Log.LogInfo($"[ManeaterDiag] Hard refresh set/status: {ManeaterHardRefreshEnabled}");
         return "Maneater hard refresh after rescue is " + (ManeaterHardRefreshEnabled ? "ON" : "OFF") + ".";
     }
 
     private static string SetManeaterForceAdultCommand(string argument)
     {
-        string a = Normalize(argument);
-        if (a == "on" || a == "true" || a == "1") ManeaterForceAdultVisualEnabled = true;
-        else if (a == "off" || a == "false" || a == "0") ManeaterForceAdultVisualEnabled = false;
+        string normalized = Normalize(argument);
+        if (normalized == "on" || normalized == "true" || normalized == "1") ManeaterForceAdultVisualEnabled = true;
+        else if (normalized == "off" || normalized == "false" || normalized == "0") ManeaterForceAdultVisualEnabled = false;
         Plugin.Log.LogInfo($"[ManeaterDiag] Adult visual forcing set/status: {ManeaterForceAdultVisualEnabled}");
         return "Maneater adult visual forcing is " + (ManeaterForceAdultVisualEnabled ? "ON" : "OFF") + ". Default OFF keeps normal child-form Maneater spawning; ON is experimental and may expose hidden helper objects.";
     }
 
     private static string SetManeaterAdultRespawnCommand(string argument)
     {
-        string a = Normalize(argument);
-        if (a == "on" || a == "true" || a == "1") ManeaterAdultRespawnFromAdultEnabled = true;
-        else if (a == "off" || a == "false" || a == "0") ManeaterAdultRespawnFromAdultEnabled = false;
+        string normalized = Normalize(argument);
+        if (normalized == "on" || normalized == "true" || normalized == "1") ManeaterAdultRespawnFromAdultEnabled = true;
+        else if (normalized == "off" || normalized == "false" || normalized == "0") ManeaterAdultRespawnFromAdultEnabled = false;
         Plugin.Log.LogInfo($"[ManeaterDiag] Adult-from-adult hard refresh set/status: {ManeaterAdultRespawnFromAdultEnabled}");
         return "Maneater adult-from-adult hard refresh is " + (ManeaterAdultRespawnFromAdultEnabled ? "ON" : "OFF") + ". When ON, if a Maneater had already become adult, the hard-refresh replacement is forced adult too.";
     }
 
     private static string SetJesterPracticeAggroCommand(string argument)
     {
-        string a = Normalize(argument);
-        if (a == "on" || a == "true" || a == "1") JesterPracticeAggroEnabled = true;
-        else if (a == "off" || a == "false" || a == "0") JesterPracticeAggroEnabled = false;
+        string normalized = Normalize(argument);
+        if (normalized == "on" || normalized == "true" || normalized == "1") JesterPracticeAggroEnabled = true;
+        else if (normalized == "off" || normalized == "false" || normalized == "0") JesterPracticeAggroEnabled = false;
         Plugin.Log.LogInfo($"[JesterDiag] Practice state-maintenance assist set/status: {JesterPracticeAggroEnabled}");
         return "Jester practice state-maintenance assist is " + (JesterPracticeAggroEnabled ? "ON" : "OFF") + ". jes runs the normal box -> crank -> pop -> chase sequence; jes2 is removed.";
     }
 
     private static string SetJesterPracticeNoResetCommand(string argument)
     {
-        string a = Normalize(argument);
+        string normalized = Normalize(argument);
         // Turning the option off also empties both Jester id sets, so a later re-enable starts
         // with no Jester considered popped or armed. Turning it on keeps whatever the sets already
         // hold.
-        if (a == "on" || a == "true" || a == "1") JesterPracticeNoResetEnabled = true;
-        else if (a == "off" || a == "false" || a == "0")
+        if (normalized == "on" || normalized == "true" || normalized == "1") JesterPracticeNoResetEnabled = true;
+        else if (normalized == "off" || normalized == "false" || normalized == "0")
         {
             JesterPracticeNoResetEnabled = false;
             JesterPracticePoppedIds.Clear();
@@ -236,8 +236,8 @@ internal static partial class PracticeController
             // Matching is by substring on the normalized type name plus object name. Broad terms
             // such as enemy, animator and collider pull in much of the hierarchy, so the
             // 12-component cap below keeps non-deep output bounded.
-            string n = Normalize(comp.GetType().Name + " " + comp.name);
-            bool interesting = n.Contains("maneater") || n.Contains("cave") || n.Contains("dweller") || n.Contains("baby") || n.Contains("grabbable") || n.Contains("enemy") || n.Contains("animator") || n.Contains("collider");
+            string key = Normalize(comp.GetType().Name + " " + comp.name);
+            bool interesting = key.Contains("maneater") || key.Contains("cave") || key.Contains("dweller") || key.Contains("baby") || key.Contains("grabbable") || key.Contains("enemy") || key.Contains("animator") || key.Contains("collider");
             if (!interesting) continue;
             compCount++;
             sb.AppendLine($"-- COMPONENT #{compCount}: {comp.GetType().FullName} name={comp.name} active={comp.gameObject.activeInHierarchy}");
@@ -427,9 +427,9 @@ internal static partial class PracticeController
 
     private static string SetTulipPhysicsDiagnosticCommand(string argument)
     {
-        string a = Normalize(argument);
-        if (a == "on" || a == "true" || a == "1") TulipContinuousCollisionDiagnostics = true;
-        else if (a == "off" || a == "false" || a == "0") TulipContinuousCollisionDiagnostics = false;
+        string normalized = Normalize(argument);
+        if (normalized == "on" || normalized == "true" || normalized == "1") TulipContinuousCollisionDiagnostics = true;
+        else if (normalized == "off" || normalized == "false" || normalized == "0") TulipContinuousCollisionDiagnostics = false;
         // Iterates a copied array and applies the setting to enemies that are already spawned, so
         // a toggle also affects existing Tulip Snakes.
         foreach (EnemyAI enemy in SpawnedEnemies.ToArray())
@@ -440,18 +440,18 @@ internal static partial class PracticeController
 
     private static string SetTulipBoundaryGuardCommand(string argument)
     {
-        string a = Normalize(argument);
-        if (a == "on" || a == "true" || a == "1") TulipBoundaryGuardEnabled = true;
-        else if (a == "off" || a == "false" || a == "0") TulipBoundaryGuardEnabled = false;
+        string normalized = Normalize(argument);
+        if (normalized == "on" || normalized == "true" || normalized == "1") TulipBoundaryGuardEnabled = true;
+        else if (normalized == "off" || normalized == "false" || normalized == "0") TulipBoundaryGuardEnabled = false;
         Plugin.Log.LogInfo($"[TulipDiag] Boundary guard set/status: {TulipBoundaryGuardEnabled}");
         return "Tulip Snake boundary guard is " + (TulipBoundaryGuardEnabled ? "ON" : "OFF") + ". It only returns Tulip Snake when it leaves/falls below the red enemy area.";
     }
 
     private static string SetHideOutsidePlayersCommand(string argument)
     {
-        string a = Normalize(argument);
-        if (a == "on" || a == "true" || a == "1") HidePlayersOutsideEnemyAreaFromEnemies = true;
-        else if (a == "off" || a == "false" || a == "0") HidePlayersOutsideEnemyAreaFromEnemies = false;
+        string normalized = Normalize(argument);
+        if (normalized == "on" || normalized == "true" || normalized == "1") HidePlayersOutsideEnemyAreaFromEnemies = true;
+        else if (normalized == "off" || normalized == "false" || normalized == "0") HidePlayersOutsideEnemyAreaFromEnemies = false;
         Plugin.Log.LogInfo($"[StealthDiag] Hide outside players set/status: {HidePlayersOutsideEnemyAreaFromEnemies}");
         return "Players outside the red enemy area are " + (HidePlayersOutsideEnemyAreaFromEnemies ? "hidden from" : "visible to") + " enemies inside it.";
     }
@@ -509,28 +509,28 @@ internal static partial class PracticeController
 
     private static string SetEnemyOnlyCageCommand(string argument)
     {
-        string a = Normalize(argument);
+        string normalized = Normalize(argument);
         // An empty argument or "status" reports the mode and returns without logging. An unknown
         // mode also returns early, and the mode is left unchanged.
-        if (string.IsNullOrWhiteSpace(a) || a == "status")
+        if (string.IsNullOrWhiteSpace(normalized) || normalized == "status")
             return $"Enemy-only cage is {CurrentEnemyOnlyCageMode}. Commands: cage off / cage floor / cage full.";
 
-        if (a == "off" || a == "none" || a == "0")
+        if (normalized == "off" || normalized == "none" || normalized == "0")
         {
             CurrentEnemyOnlyCageMode = EnemyOnlyCageMode.Off;
             ClearEnemyOnlyCage();
         }
-        else if (a == "floor" || a == "f" || a == "1")
+        else if (normalized == "floor" || normalized == "f" || normalized == "1")
         {
             CurrentEnemyOnlyCageMode = EnemyOnlyCageMode.Floor;
             RebuildEnemyOnlyCageIfEnabled();
         }
-        else if (a == "full" || a == "all" || a == "cage" || a == "2")
+        else if (normalized == "full" || normalized == "all" || normalized == "cage" || normalized == "2")
         {
             CurrentEnemyOnlyCageMode = EnemyOnlyCageMode.Full;
             RebuildEnemyOnlyCageIfEnabled();
         }
-        else if (a == "refresh")
+        else if (normalized == "refresh")
         {
             RefreshEnemyOnlyCageCollisionIgnores("cage refresh command");
         }

@@ -207,16 +207,16 @@ namespace PracticeSandbox
             PracticeGiantKiwiNestTargets[enemyId] = target;
             // The logged local coordinates are measured from EnemyAreaCenter, not from the floor
             // centre used above.
-            var homeOffset = target - EnemyAreaCenter;
-            float homeLocalX = Vector3.Dot(homeOffset, EnemyAreaRight);
-            float homeLocalZ = Vector3.Dot(homeOffset, EnemyAreaForward);
+            var targetOffset = target - EnemyAreaCenter;
+            float targetLocalX = Vector3.Dot(targetOffset, EnemyAreaRight);
+            float targetLocalZ = Vector3.Dot(targetOffset, EnemyAreaForward);
             Plugin.Log.LogInfo(string.Format(
                 "[KiwiNestDiag][TARGET] enemyId={0} home={1} requested={2} localX={3:F2} localZ={4:F2} inside={5} existingTargets={6}",
                 enemyId,
                 FormatVector3(home),
                 FormatVector3(target),
-                homeLocalX,
-                homeLocalZ,
+                targetLocalX,
+                targetLocalZ,
                 IsPointInsideEnemyArea(target, 0f),
                 PracticeGiantKiwiNestTargets.Count));
             return target;

@@ -35,12 +35,12 @@ namespace PracticeSandbox
                     MethodInfo disableAllWeather = TimeOfDay.Instance.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(m => string.Equals(m.Name, "DisableAllWeather", StringComparison.Ordinal));
                     if (disableAllWeather != null)
                     {
-                        ParameterInfo[] ps = disableAllWeather.GetParameters();
+                        ParameterInfo[] parameters = disableAllWeather.GetParameters();
                         // DisableAllWeather is found by name only, so the argument list is
                         // guessed. A single bool parameter gets true and anything else gets no
                         // arguments. Any other signature makes Invoke throw, and the catch below
                         // only logs a warning.
-                        object[] args = ps.Length == 1 && ps[0].ParameterType == typeof(bool) ? new object[] { true } : Array.Empty<object>();
+                        object[] args = parameters.Length == 1 && parameters[0].ParameterType == typeof(bool) ? new object[] { true } : Array.Empty<object>();
                         disableAllWeather.Invoke(TimeOfDay.Instance, args);
                         disableAllWeatherCalled = true;
                     }
