@@ -659,8 +659,7 @@ namespace PracticeSandbox
                     if (comp == null) continue;
                     string typeName = comp.GetType().FullName ?? "";
                     if (!typeName.StartsWith("TMPro.", StringComparison.Ordinal)) continue;
-                    object fontVal = GetFieldOrPropertyValue(comp, "font");
-                    UnityEngine.Object fontObj = fontVal as UnityEngine.Object;
+                    UnityEngine.Object fontObj = GetFieldOrPropertyValue(comp, "font") as UnityEngine.Object;
                     if ((object)fontObj != null) return fontObj;
                 }
             }

@@ -619,8 +619,7 @@ internal static partial class PracticeController
         try
         {
             object? requireObject = GetFieldOrPropertyValue(enemyType, "requireNestObjectsToSpawn");
-            object? prefabObject = GetFieldOrPropertyValue(enemyType, "nestSpawnPrefab");
-            GameObject? prefab = prefabObject as GameObject;
+            GameObject? prefab = GetFieldOrPropertyValue(enemyType, "nestSpawnPrefab") as GameObject;
             int before = CountMatchingNestObjects(enemyType);
             string preDiag = $"context={context} enemyType={enemyType.enemyName} requireNest={FormatDiagnosticValue(requireObject)} " +
                              $"nestPrefab={DescribeObject(prefab)} existingMatching={before} requestedPos={FormatVector3(position)}";

@@ -154,9 +154,8 @@ namespace PracticeSandbox
 
             // Avoid showing enemy-ish prefabs in the data menu/cache; some of them
             // expose an Item/spawnPrefab in the broad prefab scan.
-            bool isBuyableFlag = isBuyable;
             // Buyable items bypass the enemy check, so a store entry is never dropped by it.
-            if (!isBuyableFlag && IsEnemyEntityItemForPracticeData(item, normalizedName))
+            if (!isBuyable && IsEnemyEntityItemForPracticeData(item, normalizedName))
             {
                 return;
             }
@@ -279,8 +278,7 @@ namespace PracticeSandbox
                 sb.AppendLine($"{item.Alias} = {item.DisplayName}");
             }
 
-            string result = sb.ToString();
-            return result;
+            return sb.ToString();
         }
 
         internal static string GetScrapDataText()
@@ -606,10 +604,6 @@ namespace PracticeSandbox
             // string.
             return new ParsedCommand(rawName, 1);
         }
-
-        // -----------------------------
-        // Lightweight hotfix watchdogs
-        // -----------------------------
 
         private static void ApplyCriticalVisualHealthGate()
         {

@@ -478,8 +478,7 @@ namespace PracticeSandbox
             if (enemy == null || player == null) return 0;
             try
             {
-                object value = GetFieldOrPropertyValue(enemy, "playersKilled");
-                IList list = value as IList;
+                IList list = GetFieldOrPropertyValue(enemy, "playersKilled") as IList;
                 if (list == null)
                 {
                     if (actions != null) actions.Add("playersKilled unavailable");

@@ -551,8 +551,7 @@ namespace PracticeSandbox
                 {
                     // Eggs are read by reflection. An entry may be a GrabbableObject itself or a
                     // component on the same object as one; any other entry is skipped.
-                    object eggsObj = GetFieldOrPropertyValue(enemy, "eggs");
-                    IEnumerable eggs = eggsObj as IEnumerable;
+                    IEnumerable eggs = GetFieldOrPropertyValue(enemy, "eggs") as IEnumerable;
                     if (eggs != null)
                     {
                         foreach (object egg in eggs)
@@ -677,8 +676,7 @@ namespace PracticeSandbox
                 {
                     for (int i = list.Count - 1; i >= 0; i--)
                     {
-                        UnityEngine.GameObject item = CoerceGameObject(list[i]);
-                        if (item == obj) list.RemoveAt(i);
+                        if (CoerceGameObject(list[i]) == obj) list.RemoveAt(i);
                     }
                 }
             }
