@@ -327,7 +327,7 @@ namespace PracticeSandbox
                 // The offset omits the space, and Trim drops it: "manvisualadult on" gives " on",
                 // then "on". The trailing space in the StartsWith tests keeps "manadultrespawn"
                 // and "manadultrefresh" out of this branch.
-                int prefixLen = normalized.StartsWith("manvisualadult", StringComparison.Ordinal) ? 14 : (normalized.StartsWith("adultman", StringComparison.Ordinal) ? 8 : 8);
+                int prefixLen = normalized.StartsWith("manvisualadult", StringComparison.Ordinal) ? 14 : 8;
                 string manadultArg = raw.Length > prefixLen ? raw.Substring(prefixLen).Trim() : "";
                 return SetManeaterForceAdultCommand(manadultArg);
             }
