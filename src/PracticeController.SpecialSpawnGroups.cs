@@ -134,10 +134,9 @@ namespace PracticeSandbox
 
         /// <summary>
         /// Lays special linked spawns out on a near-square grid centred on the arena floor, spaced
-        /// 14 units apart and lifted 2 units. For example, count=5 gives
-        /// columns=3 and rows=2, so index 4 lands at row 1, column 1: x=0 and z=0.5×spacing. Each
-        /// axis offset is clamped to ±21, so large counts or wide spacing stack points on the clamp
-        /// edge.
+        /// 14 units apart and lifted 2 units. For example, count=5 gives columns=3 and rows=2, so
+        /// index 4 lands at row 1, column 1: x=0 and z=0.5×spacing. Each axis offset is clamped to
+        /// ±21, so large counts or wide spacing stack points on the clamp edge.
         /// </summary>
         private static Vector3 GetSpecialLinkedSpawnClusterPosition(int index, int count)
         {
