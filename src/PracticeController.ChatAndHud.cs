@@ -177,7 +177,6 @@ namespace PracticeSandbox
         {
             practiceChatHandledThisSubmit = false;
             practicePendingChatResult = "";
-            practicePendingChatRaw = "";
 
             if (!PracticeActive || hud == null)
             {
@@ -199,7 +198,6 @@ namespace PracticeSandbox
 
             practiceChatHandledThisSubmit = true;
             practicePendingChatResult = result;
-            practicePendingChatRaw = raw;
             practiceChatSequence++;
             // Only the text is cleared here. Focus and typing flags are reset later in
             // FinishChatTypingStateOnce.
@@ -234,7 +232,6 @@ namespace PracticeSandbox
             {
                 practiceChatHandledThisSubmit = false;
                 practicePendingChatResult = "";
-                practicePendingChatRaw = "";
             }
         }
 

@@ -85,7 +85,6 @@ namespace PracticeSandbox
         private static string hitboxLastCreateError = "";
         private static bool practiceChatHandledThisSubmit = false;
         private static string practicePendingChatResult = "";
-        private static string practicePendingChatRaw = "";
         private static int practiceChatSequence = 0;
         /// <summary>
         /// The key is a string rather than an instance ID, so two sources that build the same
